@@ -1,0 +1,692 @@
+using PLC.Data;
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO.Ports;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Threading;
+
+namespace PLC.Communication.Modbus
+{
+    public partial class ModbusRTU : SerialPort
+    {
+        public const byte SlaveWaitMilliseconds = 5;    // 단위: ms
+        public const int DefaultTimeout = 1000;
+        /// <summary>
+        /// This is static, so it is shared by every instance.
+        /// </summary>
+        public static bool Simulation = false;
+        public bool Alarm = false;
+        /// <summary>
+        /// All request/reply exchanges lock on this object, so two threads cannot interleave frames
+        /// on the shared line.
+        /// </summary>
+        public object Lock;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public ModbusRTU(string portName) : base(portName, 9600, Parity.None, 8, StopBits.One)
+        {
+            this.Lock = new object();
+            // Line feed, character 10.
+            this.NewLine = ((char)10).ToString();
+            this.PortName = portName;
+            // 0x2580 is 9600, the same baud rate passed to the base constructor.
+            this.BaudRate = 0x2580;
+            this.Parity = Parity.None;
+            this.DataBits = 8;
+            this.StopBits = StopBits.One;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public ModbusRTU(string portName, int baudRate) : base(portName, baudRate, Parity.None, 8, StopBits.One)
+        {
+            this.Lock = new object();
+            this.NewLine = ((char)10).ToString();
+            this.PortName = portName;
+            this.BaudRate = baudRate;
+            this.Parity = Parity.None;
+            this.DataBits = 8;
+            this.StopBits = StopBits.One;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public ModbusRTU(string portName, int baudRate, Parity parity) : base(portName, baudRate, parity, 8, StopBits.One)
+        {
+            this.Lock = new object();
+            this.NewLine = ((char)10).ToString();
+            this.PortName = portName;
+            this.BaudRate = baudRate;
+            this.Parity = parity;
+            this.DataBits = 8;
+            this.StopBits = StopBits.One;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public ModbusRTU(string portName, int baudRate, Parity parity, int dataBits) : base(portName, baudRate, parity, dataBits, StopBits.One)
+        {
+            this.Lock = new object();
+            this.NewLine = ((char)10).ToString();
+            this.PortName = portName;
+            this.BaudRate = baudRate;
+            this.Parity = parity;
+            this.DataBits = dataBits;
+            this.StopBits = StopBits.One;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public ModbusRTU(string portName, int baudRate, Parity parity, int dataBits, StopBits stopBits) : base(portName, baudRate, parity, dataBits, stopBits)
+        {
+            this.Lock = new object();
+            this.NewLine = ((char)10).ToString();
+            this.PortName = portName;
+            this.BaudRate = baudRate;
+            this.Parity = parity;
+            this.DataBits = dataBits;
+            this.StopBits = stopBits;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void SendDataMethod(byte[] data)
+        {
+            // The port is opened lazily on the first send. If opening fails, the exception reaches
+            // the caller's catch block and sets Alarm.
+            if (!base.IsOpen)
+            {
+                this.Open();
+            }
+            // Drains bytes that are already buffered, so a late or stray reply from an earlier
+            // exchange is not read as the answer to this request.
+            if (base.BytesToRead > 0)
+            {
+                byte[] buffer = new byte[base.BytesToRead];
+                this.Read(buffer, 0, buffer.Length);
+            }
+            this.Write(data, 0, data.Length);
+            // Gives the slave a short head start before the caller begins polling BytesToRead.
+            Thread.Sleep(5);
+        }
+
+        /// <summary>
+        /// Compares only the slave address and the function code. A Modbus exception reply sets the
+        /// high bit of the function code, so it fails this check.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private bool CheckResponse(byte[] request, byte[] response)
+        {
+            if (request[0] != response[0])
+            {
+                return false;
+            }
+            if (request[1] != response[1])
+            {
+                return false;
+            }
+            return true;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public BitArray ReadCoils(byte slaveAddress, ushort startAddress, ushort numberOfPoints)
+        {
+            lock (this.Lock)
+            {
+                try
+                {
+                    byte[] data = BuildReadRequest(slaveAddress, ReadFunctionCode.READ_COILS, startAddress, numberOfPoints);
+                    this.SendDataMethod(data);
+                    // Up to 1000 polls with about 1 ms sleeps, so this waits roughly one second or
+                    // more. A timeout returns an empty BitArray and leaves Alarm unchanged.
+                    for (int num = 0; num < 0x3e8; num++)
+                    {
+                        // A reply has three header bytes (address, function, byte count) followed
+                        // by one data byte per eight points, rounded up. For example, 10 coils
+                        // need 2 + 3 = 5 bytes before the buffer is read.
+                        if (base.BytesToRead >= (((numberOfPoints + 7) / 8) + 3))
+                        {
+                            byte[] response = new byte[base.BytesToRead];
+                            this.Read(response, 0, response.Length);
+                            BitArray array = ParseBits(response);
+                            this.Alarm = false;
+                            return array;
+                        }
+                        Thread.Sleep(1);
+                    }
+                    return new BitArray(0);
+                }
+                catch (Exception exception)
+                {
+                    // Any exception in the exchange, including a port open failure or a parse
+                    // error, is logged to the console. The method then returns an empty result
+                    // with Alarm set.
+                    Console.WriteLine(exception.ToString());
+                    Console.WriteLine("ReadCoils에서 에러 발생\n통신이 끊겼는지, 보드상태 또는 연결상태가 이상한지 점검하세요.");
+                    this.Alarm = true;
+                    return new BitArray(0);
+                }
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public BitArray ReadInputs(byte slaveAddress, ushort startAddress, ushort numberOfPoints)
+        {
+            lock (this.Lock)
+            {
+                try
+                {
+                    byte[] data = BuildReadRequest(slaveAddress, ReadFunctionCode.READ_DISCRETE_INPUTS, startAddress, numberOfPoints);
+                    this.SendDataMethod(data);
+                    for (int num = 0; num < 0x3e8; num++)
+                    {
+                        if (base.BytesToRead >= (((numberOfPoints + 7) / 8) + 3))
+                        {
+                            byte[] response = new byte[base.BytesToRead];
+                            this.Read(response, 0, response.Length);
+                            BitArray array = ParseBits(response);
+                            this.Alarm = false;
+                            return array;
+                        }
+                        Thread.Sleep(1);
+                    }
+                    return new BitArray(0);
+                }
+                catch (Exception exception)
+                {
+                    Console.WriteLine(exception.ToString());
+                    Console.WriteLine("ReadInputs에서 에러 발생\n통신이 끊겼는지, 보드상태 또는 연결상태가 이상한지 점검하세요.");
+                    this.Alarm = true;
+                    return new BitArray(0);
+                }
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public ushort[] ReadInputRegisters(byte slaveAddress, ushort startAddress, ushort numberOfPoints)
+        {
+            lock (this.Lock)
+            {
+                try
+                {
+                    byte[] data = BuildReadRequest(slaveAddress, ReadFunctionCode.READ_INPUT_REGISTERS, startAddress, numberOfPoints);
+                    this.SendDataMethod(data);
+                    for (int num = 0; num < 0x3e8; num++)
+                    {
+                        // Three header bytes plus two bytes per register. For example, 4 registers
+                        // need 4 * 2 + 3 = 11 bytes.
+                        if (base.BytesToRead >= ((numberOfPoints * 2) + 3))
+                        {
+                            byte[] response = new byte[base.BytesToRead];
+                            this.Read(response, 0, response.Length);
+                            // A mismatched address or function code sets Alarm and returns an
+                            // empty array. It does not keep waiting.
+                            if (CheckResponse(data, response))
+                            {
+                                List<ushort> list = ParseRegisters(response);
+                                this.Alarm = false;
+                                return list.ToArray();
+                            }
+                            this.Alarm = true;
+                            return new ushort[0];
+                        }
+                        Thread.Sleep(1);
+                    }
+                    return new ushort[0];
+                }
+                catch (Exception exception)
+                {
+                    Console.WriteLine(exception.ToString());
+                    Console.WriteLine("ReadInputRegisters에서 에러 발생\n통신이 끊겼는지, 보드상태 또는 연결상태가 이상한지 점검하세요.");
+                    this.Alarm = true;
+                    return new ushort[0];
+                }
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public ushort[] ReadHoldingRegisters(byte slaveAddress, ushort startAddress, ushort numberOfPoints)
+        {
+            lock (this.Lock)
+            {
+                try
+                {
+                    byte[] data = BuildReadRequest(slaveAddress, ReadFunctionCode.READ_HOLDING_REGISTERS, startAddress, numberOfPoints);
+                    this.SendDataMethod(data);
+                    for (int num = 0; num < 0x3e8; num++)
+                    {
+                        if (base.BytesToRead >= ((numberOfPoints * 2) + 3))
+                        {
+                            byte[] response = new byte[base.BytesToRead];
+                            this.Read(response, 0, response.Length);
+                            if (CheckResponse(data, response))
+                            {
+                                List<ushort> list = ParseRegisters(response);
+                                this.Alarm = false;
+                                return list.ToArray();
+                            }
+                            this.Alarm = true;
+                            return new ushort[0];
+                        }
+                        Thread.Sleep(1);
+                    }
+                    return new ushort[0];
+                }
+                catch (Exception exception)
+                {
+                    Console.WriteLine(exception.ToString());
+                    Console.WriteLine("ReadInputRegisters에서 에러 발생\n통신이 끊겼는지, 보드상태 또는 연결상태가 이상한지 점검하세요.");
+                    this.Alarm = true;
+                    return new ushort[0];
+                }
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void WriteSingleCoil(byte slaveAddress, ushort startAddress, bool value)
+        {
+            lock (this.Lock)
+            {
+                try
+                {
+                    byte[] data = CreateWriteSingleCoilFrame(slaveAddress, startAddress, value);
+                    this.SendDataMethod(data);
+                    for (int num = 0; num < 0x3e8; num++)
+                    {
+                        // This waits for at least two bytes, enough for the address and function
+                        // code that CheckResponse reads. If the bytes do not match, the loop reads
+                        // again without sleeping.
+                        if (base.BytesToRead > 1)
+                        {
+                            byte[] response = new byte[base.BytesToRead];
+                            this.Read(response, 0, response.Length);
+                            if (CheckResponse(data, response))
+                            {
+                                this.Alarm = false;
+                                return;
+                            }
+                        }
+                        else
+                        {
+                            Thread.Sleep(1);
+                        }
+                    }
+                }
+                catch (Exception exception)
+                {
+                    Console.WriteLine(exception.ToString());
+                    Console.WriteLine("ReadCoils에서 에러 발생\n통신이 끊겼는지, 보드상태 또는 연결상태가 이상한지 점검하세요.");
+                    this.Alarm = true;
+                }
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void WriteMultipleCoils(byte slaveAddress, ushort startAddress, bool[] data)
+        {
+            lock (this.Lock)
+            {
+                try
+                {
+                    byte[] headerData = CreateWriteMultipleCoilsFrame(slaveAddress, startAddress, data);
+                    this.SendDataMethod(headerData);
+                    for (int num = 0; num < 0x3e8; num++)
+                    {
+                        // Any buffered byte triggers a read. If the address and function do not
+                        // match, the loop keeps polling until the 1000 tries run out.
+                        if (base.BytesToRead > 0)
+                        {
+                            byte[] response = new byte[base.BytesToRead];
+                            this.Read(response, 0, response.Length);
+                            if (CheckResponse(headerData, response))
+                            {
+                                this.Alarm = false;
+                                return;
+                            }
+                        }
+                        else
+                        {
+                            Thread.Sleep(1);
+                        }
+                    }
+                }
+                catch (Exception exception)
+                {
+                    Console.WriteLine(exception.ToString());
+                    Console.WriteLine("ReadCoils에서 에러 발생\n통신이 끊겼는지, 보드상태 또는 연결상태가 이상한지 점검하세요.");
+                    this.Alarm = true;
+                }
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void WriteSingleRegister(byte slaveAddress, ushort startAddress, ushort value)
+        {
+            lock (this.Lock)
+            {
+                try
+                {
+                    byte[] data = CreateWriteSingleRegisterFrame(slaveAddress, startAddress, value);
+                    this.SendDataMethod(data);
+                    for (int num = 0; num < 0x3e8; num++)
+                    {
+                        if (base.BytesToRead > 0)
+                        {
+                            byte[] response = new byte[base.BytesToRead];
+                            this.Read(response, 0, response.Length);
+                            if (CheckResponse(data, response))
+                            {
+                                this.Alarm = false;
+                                return;
+                            }
+                        }
+                        else
+                        {
+                            Thread.Sleep(1);
+                        }
+                    }
+                }
+                catch (Exception exception)
+                {
+                    Console.WriteLine(exception.ToString());
+                    Console.WriteLine("ReadHoldingRegisters에서 에러 발생\n통신이 끊겼는지, 보드상태 또는 연결상태가 이상한지 점검하세요.");
+                    this.Alarm = true;
+                }
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void WriteMultipleRegisters(byte slaveAddress, ushort startAddress, ushort[] data)
+        {
+            lock (this.Lock)
+            {
+                try
+                {
+                    byte[] headerData = CreateWriteMultipleRegistersFrame(slaveAddress, startAddress, data);
+                    this.SendDataMethod(headerData);
+                    for (int num = 0; num < 0x3e8; num++)
+                    {
+                        if (base.BytesToRead > 0)
+                        {
+                            byte[] response = new byte[base.BytesToRead];
+                            this.Read(response, 0, response.Length);
+                            if (CheckResponse(headerData, response))
+                            {
+                                this.Alarm = false;
+                                return;
+                            }
+                        }
+                        else
+                        {
+                            Thread.Sleep(1);
+                        }
+                    }
+                }
+                catch (Exception exception)
+                {
+                    Console.WriteLine(exception.ToString());
+                    Console.WriteLine("ReadHoldingRegisters에서 에러 발생\n통신이 끊겼는지, 보드상태 또는 연결상태가 이상한지 점검하세요.");
+                    this.Alarm = true;
+                }
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static byte[] BuildReadRequest(byte slaveAddress, ReadFunctionCode functionCode, ushort startAddress, ushort numberOfPoints)
+        {
+            return CreateReadFrame(slaveAddress, functionCode, startAddress, numberOfPoints);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static byte[] BuildWriteRequest(byte slaveAddress, WriteFunctionCode functionCode, ushort startAddress, object value)
+        {
+            switch (functionCode)
+            {
+                case WriteFunctionCode.WRITE_SINGLE_COIL:
+                    return CreateWriteSingleCoilFrame(slaveAddress, startAddress, (bool)value);
+
+                case WriteFunctionCode.WRITE_SINGLE_REGISTER:
+                    return CreateWriteSingleRegisterFrame(slaveAddress, startAddress, Convert.ToUInt16(value));
+
+                case WriteFunctionCode.WRITE_MULTIPLE_COILS:
+                    return CreateWriteMultipleCoilsFrame(slaveAddress, startAddress, (IEnumerable<bool>)value);
+
+                case WriteFunctionCode.WRITE_MULTIPLE_REGISTERS:
+                    return CreateWriteMultipleRegistersFrame(slaveAddress, startAddress, (IEnumerable<ushort>)value);
+            }
+            // Unrecognised function codes return null rather than throwing.
+            return null;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static byte[] CreateReadFrame(byte slaveAddress, ReadFunctionCode functionCode, ushort startAddress, ushort numberOfPoints)
+        {
+            // The frame is address, function, then start address and count as big-endian 16-bit
+            // values, then the CRC. That makes 8 bytes in all.
+            List<byte> list = new List<byte> { slaveAddress, (byte)functionCode };
+            byte[] bytes = BitConverter.GetBytes(startAddress);
+            byte[] sourceArray = BitConverter.GetBytes(numberOfPoints);
+            // BitConverter follows host order, so the bytes are reversed on little-endian hosts to
+            // get network order.
+            if (BitConverter.IsLittleEndian)
+            {
+                Array.Reverse(bytes);
+                Array.Reverse(sourceArray);
+            }
+            list.AddRange(bytes);
+            list.AddRange(sourceArray);
+            list.AddRange(CRC16(list));
+            return list.ToArray();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static byte[] CreateWriteSingleCoilFrame(byte slaveAddress, ushort startAddress, bool value)
+        {
+            List<byte> list = new List<byte> { slaveAddress, 5 };
+            byte[] bytes = BitConverter.GetBytes(startAddress);
+            if (BitConverter.IsLittleEndian)
+            {
+                Array.Reverse(bytes);
+            }
+            list.Add(bytes[0]);
+            list.Add(bytes[1]);
+            // The single-coil value field is 0xFF00 for ON and 0x0000 for OFF. Other values are
+            // not sent.
+            list.Add(value ? ((byte)0xff) : ((byte)0));
+            list.Add(0);
+            return list.ToArray().Concat(CRC16(list)).ToArray();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static byte[] CreateWriteSingleRegisterFrame(byte slaveAddress, ushort startAddress, ushort value)
+        {
+            byte num = slaveAddress;
+            byte num2 = 6;
+            byte[] bytes = BitConverter.GetBytes(startAddress);
+            byte[] sourceArray = BitConverter.GetBytes(value);
+            if (BitConverter.IsLittleEndian)
+            {
+                Array.Reverse(bytes);
+                Array.Reverse(sourceArray);
+            }
+            byte[] data = new byte[] { num, num2 };
+            data = data.Concat(bytes.Concat(sourceArray).ToArray()).ToArray();
+            return data.Concat(CRC16(data)).ToArray();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static byte[] CreateWriteMultipleCoilsFrame(byte slaveAddress, ushort startAddress, IEnumerable<bool> values)
+        {
+            List<byte> list = new List<byte> { slaveAddress, 15 };
+            byte[] bytes = BitConverter.GetBytes(startAddress);
+            // Convert.ToInt16 throws OverflowException above 32767 values. The catch block in the
+            // public write method turns that into Alarm.
+            byte[] sourceArray = BitConverter.GetBytes(Convert.ToInt16(values.Count<bool>()));
+            if (BitConverter.IsLittleEndian)
+            {
+                Array.Reverse(bytes);
+                Array.Reverse(sourceArray);
+            }
+            list.Add(bytes[0]);
+            list.Add(bytes[1]);
+            list.Add(sourceArray[0]);
+            list.Add(sourceArray[1]);
+            List<byte> list2 = new List<byte>();
+            // Values are packed in groups of eight, with the first value of each group in bit 0.
+            // For example, 10 coils produce 2 data bytes.
+            for (int i = 0; i < values.Count<bool>(); i += 8)
+            {
+                List<bool> list3 = values.Skip<bool>(i).Take<bool>(8).ToList<bool>();
+                if (list3.Count != 8)
+                {
+                    int num4 = values.Count<bool>() % 8;
+                    list3 = values.Skip<bool>(i).Take<bool>(num4).ToList<bool>();
+                }
+                byte item = PackBits(list3);
+                list2.Add(item);
+            }
+            // This is the number of packed data bytes, not the number of coils.
+            byte num5 = (byte)list2.Count;
+            list.Add(num5);
+            list.AddRange(list2);
+            return list.ToArray().Concat(CRC16(list)).ToArray();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static byte[] CreateWriteMultipleRegistersFrame(byte slaveAddress, ushort startAddress, IEnumerable<ushort> values)
+        {
+            List<byte> list = new List<byte>();
+            List<byte> collection = new List<byte> { slaveAddress, 0x10 };
+            byte[] bytes = BitConverter.GetBytes(startAddress);
+            byte[] sourceArray = BitConverter.GetBytes(Convert.ToInt16(values.Count<ushort>()));
+            if (BitConverter.IsLittleEndian)
+            {
+                Array.Reverse(bytes);
+                Array.Reverse(sourceArray);
+            }
+            collection.AddRange(bytes);
+            collection.AddRange(sourceArray);
+            // Each register is written high byte first, matching the big-endian Modbus field
+            // order.
+            foreach (ushort num in values)
+            {
+                byte[] collection2 = BitConverter.GetBytes(num);
+                if (BitConverter.IsLittleEndian)
+                {
+                    Array.Reverse(collection2);
+                }
+                list.AddRange(collection2);
+            }
+            // Convert.ToByte throws once the data exceeds 255 bytes, which is more than 127
+            // registers. The caller's catch then sets Alarm.
+            byte num3 = Convert.ToByte(list.Count);
+            collection.Add(num3);
+            collection.AddRange(list);
+            return collection.ToArray().Concat(CRC16(collection)).ToArray();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static byte PackBits(IEnumerable<bool> bits)
+        {
+            // Bit position follows enumeration order. For example, true, false, true packs to
+            // 0x05. Anything beyond eight items shifts past the byte and is lost in the cast.
+            byte num = 0;
+            int num2 = 0;
+            foreach (bool flag in bits)
+            {
+                if (flag)
+                {
+                    num = (byte)(num | ((byte)(((int)1) << num2)));
+                }
+                num2++;
+            }
+            return num;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static BitArray ParseBits(byte[] response)
+        {
+            // Byte 2 is the byte count, and the data starts at byte 3. BitArray maps bit 0 of the
+            // first byte to index 0. The result length is byte count * 8, so 10 coils come back as
+            // 16 bits.
+            return new BitArray(response.Skip<byte>(3).Take<byte>(Convert.ToInt32(response[2])).ToArray<byte>());
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static List<ushort> ParseRegisters(byte[] response)
+        {
+            List<ushort> list = new List<ushort>();
+            // The loop trusts the byte count in the reply. If it exceeds the received length,
+            // indexing throws, and the calling method's catch handles it.
+            int num = Convert.ToInt32(response[2]);
+            // Register data is big-endian on the wire. Each pair is swapped before BitConverter
+            // reads it on the host. For example, bytes 0x01 0x02 give 0x0102.
+            for (int i = 3; i < (num + 3); i += 2)
+            {
+                byte[] value = new byte[] { response[i + 1], response[i] };
+                list.Add(BitConverter.ToUInt16(value, 0));
+            }
+            return list;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static byte[] CRC16(byte[] data)
+        {
+            int num = data.Length;
+            if (num > 0)
+            {
+                ushort num2 = 0xffff;
+                for (int i = 0; i < num; i++)
+                {
+                    num2 = (ushort)(num2 ^ data[i]);
+                    for (int j = 0; j < 8; j++)
+                    {
+                        // Each data byte is XORed into the low end and then shifted right eight
+                        // times, feeding back the reflected polynomial 0xA001 whenever the bit
+                        // shifted out is 1. This is the Modbus RTU CRC-16, starting from 0xFFFF.
+                        // Both CRC16 overloads must stay identical, because frame builders call
+                        // either one.
+                        num2 = ((num2 & 1) == 0) ? ((ushort)(num2 >> 1)) : ((ushort)((num2 >> 1) ^ 0xa001));
+                    }
+                }
+                byte num4 = (byte)((num2 & 0xff00) >> 8);
+                byte num5 = (byte)(num2 & 0xff);
+                // On little-endian hosts the low byte comes first, which is the order the CRC goes
+                // out on the wire. For example, 0x1234 gives { 0x34, 0x12 }.
+                if (BitConverter.IsLittleEndian)
+                {
+                    return new byte[] { num5, num4 };
+                }
+                return new byte[] { num4, num5 };
+            }
+            // Empty input skips the calculation entirely, so callers still always get exactly two
+            // bytes to append.
+            return new byte[2];
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static byte[] CRC16(List<byte> data)
+        {
+            int count = data.Count;
+            if (count > 0)
+            {
+                ushort num2 = 0xffff;
+                for (int i = 0; i < count; i++)
+                {
+                    num2 = (ushort)(num2 ^ data[i]);
+                    for (int j = 0; j < 8; j++)
+                    {
+                        num2 = ((num2 & 1) == 0) ? ((ushort)(num2 >> 1)) : ((ushort)((num2 >> 1) ^ 0xa001));
+                    }
+                }
+                byte num4 = (byte)((num2 & 0xff00) >> 8);
+                byte num5 = (byte)(num2 & 0xff);
+                // Same byte ordering as the array overload. On little-endian hosts the low CRC
+                // byte is placed first.
+                if (BitConverter.IsLittleEndian)
+                {
+                    return new byte[] { num5, num4 };
+                }
+                return new byte[] { num4, num5 };
+            }
+            return new byte[2];
+        }
+    }
+}
