@@ -63,8 +63,8 @@ namespace PLC.Communication.DisController
             {
                 // The length of Ack_Byte, set by the caller before it waits, is the minimum number
                 // of buffered bytes that triggers a read. The read then replaces Ack_Byte with
-                // everything buffered. Callers size it this way: 1 for the ENQ reply, 8 for a
-                // command reply and 20 for status data.
+                // everything buffered. Callers size it this way: 1 for the ENQ reply, 4 for a
+                // command reply (STX "OK" ETX) and 20 for status data.
                 if (IsOpen && BytesToRead >= Ack_Byte.Length)
                 {
                     Ack_Byte = new byte[BytesToRead];
@@ -182,9 +182,10 @@ namespace PLC.Communication.DisController
                     if (!ENQ())
                         return false;
 
-                    // An 8-byte buffer makes DataReceived wait until at least 8 bytes are buffered
-                    // before it replaces Ack_Byte.
-                    Ack_Byte = new byte[8];
+                    // A 4-byte buffer, the size of the STX "OK" ETX reply that ACKCheck accepts,
+                    // makes DataReceived wait until at least 4 bytes are buffered before it
+                    // replaces Ack_Byte.
+                    Ack_Byte = new byte[4];
                     // The loop runs RepeatCount + 1 times, so the default of 1 gives one send plus
                     // one retry.
                     for (int i = 0; i <= RepeatCount; i++)
@@ -223,6 +224,16 @@ namespace PLC.Communication.DisController
                     return false;
                 }
             }
+        }
+
+        /// <summary>
+        /// The commands write through this: in simulation nothing is written, so the EOT that
+        /// follows a simulated command does not touch the closed port.
+        /// </summary>
+        private new void Write(byte[] buffer, int offset, int count)
+        {
+            if (!Simulation)
+                base.Write(buffer, offset, count);
         }
         #endregion [공용함수]
 
@@ -640,6 +651,8 @@ namespace PLC.Communication.DisController
         /// <returns></returns>
         public bool ReadStatus()
         {
+            if (Simulation)
+                return true;
             if (SendCommand("AH"))
             {
                 // After AH is acknowledged, the device sends its data when it receives ACK. The

@@ -1,0 +1,54 @@
+using System;
+using System.Threading;
+
+namespace PLC.Control.Main
+{
+    /// <summary>
+    /// Calls Tick every Interval milliseconds on one background thread, so calls never overlap: a
+    /// handler that blocks delays the next tick.
+    /// </summary>
+    public class PLC_Timer
+    {
+        public delegate void TickEventHandler(string Tag, int Value);
+        /// <summary>
+        /// Value is the number of ticks so far.
+        /// </summary>
+        public event TickEventHandler Tick;
+
+        public readonly string Tag;
+        public int Interval;
+        private Thread TimerThread;
+
+        public PLC_Timer(string Tag, int Interval)
+        {
+            this.Tag = Tag;
+            this.Interval = Interval;
+        }
+
+        public void Start()
+        {
+            if (TimerThread != null)
+                return;
+            TimerThread = new Thread(Run) { IsBackground = true, Name = "PLC_Timer." + Tag };
+            TimerThread.Start();
+        }
+
+        private void Run()
+        {
+            int count = 0;
+            while (true)
+            {
+                Thread.Sleep(Interval);
+                try
+                {
+                    Tick?.Invoke(Tag, ++count);
+                }
+                catch (Exception ex)
+                {
+                    // A failing handler must not end the thread, or every later tick is lost.
+                    Console.WriteLine(ex.ToString());
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,134 @@
+using System.Collections;
+using System.IO.Ports;
+using System.Linq;
+using System.Threading.Tasks;
+using PLC.Communication.Modbus;
+using PLC.Communication.Valve;
+using PLC.Communication.Weigh;
+using Xunit;
+
+namespace PLC.Tests
+{
+    /// <summary>
+    /// One Modbus stand-in (stubs/modbus_slave.py) for every test of the collection.
+    /// </summary>
+    public sealed class ModbusSlave : System.IDisposable
+    {
+        public readonly Device Device = new Device("modbus_slave.py");
+        public void Dispose() => Device.Dispose();
+    }
+
+    [CollectionDefinition("Modbus")]
+    public class ModbusCollection : ICollectionFixture<ModbusSlave> { }
+
+    [Collection("Modbus")]
+    public class ModbusTests
+    {
+        private readonly string Port;
+        public ModbusTests(ModbusSlave slave) => Port = slave.Device.Host;
+
+        [Fact]
+        public void ReadsReturnWhatTheSlaveHolds()
+        {
+            using (ModbusRTU bus = new ModbusRTU(Port))
+            {
+                // The stand-in starts with register A holding A and bit A on when A is odd.
+                Assert.Equal(new ushort[] { 0x1000, 0x1001, 0x1002 }, bus.ReadInputRegisters(1, 0x1000, 3));
+                Assert.Equal(new ushort[] { 0x300, 0x301 }, bus.ReadHoldingRegisters(7, 0x300, 2));
+                BitArray inputs = bus.ReadInputs(1, 0x40, 4);
+                Assert.Equal(new[] { false, true, false, true }, inputs.Cast<bool>().Take(4));
+                BitArray coils = bus.ReadCoils(1, 0x301, 9);
+                Assert.Equal(16, coils.Length);
+                Assert.Equal(new[] { true, false, true, false, true, false, true, false, true }, coils.Cast<bool>().Take(9));
+                Assert.False(bus.Alarm);
+            }
+        }
+
+        [Fact]
+        public void WritesAreReadBack()
+        {
+            using (ModbusRTU bus = new ModbusRTU(Port))
+            {
+                bus.WriteSingleCoil(2, 0x200, true);
+                Assert.True(bus.ReadCoils(2, 0x200, 1)[0]);
+                bool[] ten = { true, true, false, false, true, false, true, true, false, true };
+                bus.WriteMultipleCoils(2, 0x210, ten);
+                Assert.Equal(ten, bus.ReadCoils(2, 0x210, 10).Cast<bool>().Take(10));
+                bus.WriteSingleRegister(2, 0x220, 0xBEEF);
+                Assert.Equal(new ushort[] { 0xBEEF }, bus.ReadHoldingRegisters(2, 0x220, 1));
+                bus.WriteMultipleRegisters(2, 0x230, new ushort[] { 1, 500, 65535 });
+                Assert.Equal(new ushort[] { 1, 500, 65535 }, bus.ReadHoldingRegisters(2, 0x230, 3));
+                Assert.False(bus.Alarm);
+            }
+        }
+
+        [Fact]
+        public void EpvPressureSetGetAndZero()
+        {
+            using (ProportionalValveEPV epv = new ProportionalValveEPV { PortName = Port })
+            {
+                ushort id = 3, pressure = 4321;
+                epv.PressureSet(ref id, ref pressure);
+                Assert.Equal(4321, epv.PressureGet(ref id));
+                epv.WriteSingleRegister(3, 3, 0);
+                epv.ZeroSet(ref id);
+                Assert.Equal(new ushort[] { 1 }, epv.ReadHoldingRegisters(3, 3, 1));
+                Assert.False(epv.Alm);
+            }
+        }
+
+        [Fact]
+        public void WeighingScaleSetZeroSetsTheChannelsCoil()
+        {
+            using (ModbusRTU bus = new ModbusRTU(Port))
+            {
+                bus.WriteSingleCoil(5, 13, false);
+                new WeighingScale06(bus).SetZero(5, 2);
+                Assert.True(bus.ReadCoils(5, 13, 1)[0]);
+                Assert.False(bus.ReadCoils(5, 12, 1)[0]);
+            }
+        }
+    }
+
+    public class ModbusErrorTests
+    {
+        [Fact]
+        public void NoAnswerGivesTheEmptyResult()
+        {
+            using (Device line = new Device())
+            using (ModbusRTU bus = new ModbusRTU(line.Host))
+            {
+                Assert.Empty(bus.ReadHoldingRegisters(1, 0, 1));
+                Assert.Equal(0, bus.ReadCoils(1, 0, 1).Length);
+            }
+        }
+
+        [Fact]
+        public async Task AnotherSlaveOrFunctionSetsAlarm()
+        {
+            using (Device line = new Device())
+            using (SerialPort peer = new SerialPort(line.Far) { ReadTimeout = 3000 })
+            using (ModbusRTU bus = new ModbusRTU(line.Host))
+            {
+                peer.Open();
+                foreach (byte[] head in new[] { new byte[] { 2, 3 }, new byte[] { 1, 4 }, new byte[] { 1, 3 } })
+                {
+                    Task answer = Task.Run(() =>
+                    {
+                        byte[] request = new byte[8];
+                        for (int n = 0; n < 8;)
+                            n += peer.Read(request, n, 8 - n);
+                        byte[] reply = head.Concat(new byte[] { 2, 0, 9 }).ToArray();
+                        peer.Write(reply.Concat(ModbusRTU.CRC16(reply)).ToArray(), 0, 7);
+                    });
+                    ushort[] values = bus.ReadHoldingRegisters(1, 0, 1);
+                    await answer;
+                    // Only the last reply, from slave 1 with function 3, is the answer.
+                    bool right = head[0] == 1 && head[1] == 3;
+                    Assert.Equal(right ? new ushort[] { 9 } : new ushort[0], values);
+                    Assert.Equal(!right, bus.Alarm);
+                }
+            }
+        }
+    }
+}
