@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Ports;
 using System.Linq;
 using System.Threading;
 using Xunit;
@@ -75,6 +76,27 @@ namespace PLC.Tests
         public List<string> Commands()
         {
             lock (Lines) return Lines.Where(l => l.StartsWith("command ")).Select(l => l.Substring(8)).ToList();
+        }
+
+        /// <summary>
+        /// A scripted peer on a thread of its own: it reads a request of requestLength bytes,
+        /// then writes the parts of its reply 50 ms apart.
+        /// </summary>
+        public static Thread Answer(SerialPort peer, int requestLength, params byte[][] parts)
+        {
+            Thread thread = new Thread(() =>
+            {
+                byte[] request = new byte[requestLength];
+                for (int n = 0; n < requestLength;)
+                    n += peer.Read(request, n, requestLength - n);
+                foreach (byte[] part in parts)
+                {
+                    peer.Write(part, 0, part.Length);
+                    Thread.Sleep(50);
+                }
+            });
+            thread.Start();
+            return thread;
         }
 
         public static bool Until(Func<bool> condition, int milliseconds = 5000)

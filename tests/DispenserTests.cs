@@ -11,7 +11,7 @@ namespace PLC.Tests
     {
         private static ML808GX Open(string portName)
         {
-            ML808GX port = new ML808GX(portName) { ReturnDelay = 300 };
+            ML808GX port = new ML808GX(portName);
             port.Open();
             SerialEvents.Start(port);
             return port;

@@ -1,7 +1,7 @@
 using System.Collections;
 using System.IO.Ports;
 using System.Linq;
-using System.Threading.Tasks;
+using System.Threading;
 using PLC.Communication.Modbus;
 using PLC.Communication.Valve;
 using PLC.Communication.Weigh;
@@ -104,7 +104,7 @@ namespace PLC.Tests
         }
 
         [Fact]
-        public async Task AnotherSlaveOrFunctionSetsAlarm()
+        public void AnotherSlaveOrFunctionSetsAlarm()
         {
             using (Device line = new Device())
             using (SerialPort peer = new SerialPort(line.Far) { ReadTimeout = 3000 })
@@ -113,16 +113,10 @@ namespace PLC.Tests
                 peer.Open();
                 foreach (byte[] head in new[] { new byte[] { 2, 3 }, new byte[] { 1, 4 }, new byte[] { 1, 3 } })
                 {
-                    Task answer = Task.Run(() =>
-                    {
-                        byte[] request = new byte[8];
-                        for (int n = 0; n < 8;)
-                            n += peer.Read(request, n, 8 - n);
-                        byte[] reply = head.Concat(new byte[] { 2, 0, 9 }).ToArray();
-                        peer.Write(reply.Concat(ModbusRTU.CRC16(reply)).ToArray(), 0, 7);
-                    });
+                    byte[] reply = head.Concat(new byte[] { 2, 0, 9 }).ToArray();
+                    Thread answer = Device.Answer(peer, 8, reply.Concat(ModbusRTU.CRC16(reply)).ToArray());
                     ushort[] values = bus.ReadHoldingRegisters(1, 0, 1);
-                    await answer;
+                    answer.Join();
                     // Only the last reply, from slave 1 with function 3, is the answer.
                     bool right = head[0] == 1 && head[1] == 3;
                     Assert.Equal(right ? new ushort[] { 9 } : new ushort[0], values);

@@ -1,6 +1,6 @@
 using System.IO.Ports;
 using System.Linq;
-using System.Threading.Tasks;
+using System.Threading;
 using PLC.Communication.Valve;
 using PLC.Data.Main.BaseStructure;
 using Stubs;
@@ -14,7 +14,7 @@ namespace PLC.Tests
 
         private static ProportionalValve Open(Device valve)
         {
-            ProportionalValve port = new ProportionalValve(valve.Host) { ReturnDelay = 300 };
+            ProportionalValve port = new ProportionalValve(valve.Host);
             port.Open();
             SerialEvents.Start(port);
             return port;
@@ -110,34 +110,32 @@ namespace PLC.Tests
         }
 
         [Fact]
-        public async Task AReplyWithAWrongSumCodeOrLengthDoesNotPass()
+        public void OnlyAWholeValidReplyPasses()
         {
             using (Device line = new Device())
             using (SerialPort peer = new SerialPort(line.Far) { ReadTimeout = 3000 })
-            using (ProportionalValve port = new ProportionalValve(line.Host) { ReturnDelay = 300, RepeatCount = 0 })
+            using (ProportionalValve port = new ProportionalValve(line.Host) { RepeatCount = 0 })
             {
                 peer.Open();
                 port.Open();
                 SerialEvents.Start(port);
                 byte[] good = { 5, 0x2F, 0x34, 0x12, 0x7A, 0x00 };
-                byte[][] replies =
+                byte[][][] replies =
                 {
-                    new byte[] { 5, 0x2F, 0x34, 0x12, 0x7B, 0x00 },     // wrong sum
-                    new byte[] { 5, 0x3F, 0x34, 0x12, 0x8A, 0x00 },     // another function code
-                    new byte[] { 5, 0x2F, 0x34, 0x12, 0x7A },           // cut short
-                    good,
+                    new[] { new byte[] { 5, 0x2F, 0x34, 0x12, 0x7B, 0x00 } },   // wrong sum
+                    new[] { new byte[] { 5, 0x3F, 0x34, 0x12, 0x8A, 0x00 } },   // another function code
+                    new[] { new byte[] { 5, 0x2F, 0x34, 0x12, 0x7A } },         // cut short
+                    new[] { good },
+                    new[] { good.Take(4).ToArray(), good.Skip(4).ToArray() },   // in two parts
                 };
-                foreach (byte[] reply in replies)
+                foreach (byte[][] reply in replies)
                 {
-                    Task answer = Task.Run(() =>
-                    {
-                        peer.Read(new byte[2], 0, 2);
-                        peer.Write(reply, 0, reply.Length);
-                    });
+                    Thread answer = Device.Answer(peer, 2, reply);
                     Bit16_Base sv = new Bit16_Base();
                     bool passed = port.ReadSV(ref sv);
-                    await answer;
-                    Assert.Equal(reply == good, passed);
+                    answer.Join();
+                    // Only the good reply passes, whole or in two parts.
+                    Assert.Equal(reply[0] == good || reply.Length == 2, passed);
                     if (passed)
                         Assert.Equal(0x1234, sv.U.FixedElementField);
                 }

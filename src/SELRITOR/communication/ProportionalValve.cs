@@ -201,10 +201,10 @@ namespace SELRITOR.communication
                         cmd[0] = 0x02; //length
                         cmd[1] = (byte)CommandCode.Reset; //Func: 01
                         // Setting Ack_Byte before writing gives MyDataReceived the minimum reply
-                        // length for this command, 3 bytes for a reset. It must happen before
+                        // length for this command, 4 bytes for a reset. It must happen before
                         // Write, or a fast reply is compared against the previous request's
                         // length.
-                        Ack_Byte = new byte[3];
+                        Ack_Byte = new byte[4];
                         // The loop runs RepeatCount + 1 times because the test is <=, so the
                         // default of 1 means one send plus one retry. With RepeatCount = 0 the
                         // command is sent once and no retry follows.
@@ -282,10 +282,9 @@ namespace SELRITOR.communication
                         cmd[0] = (byte)cmd.Length; //length 
                         cmd[1] = (byte)CommandCode.ReadParameter; //Func: 0D
                         cmd[2] = Num;
-                        // Four bytes is the smallest reply accepted, and an error reply is also at
-                        // least four bytes long, so reaching this length alone does not tell
-                        // success from error. That distinction is left to CRC_Return.
-                        Ack_Byte = new byte[4];//ok response: length(1Byte) + func(1Byte) + error code(1Byte) + data(2Byte)
+                        // Six bytes is a whole data reply. The five-byte error reply is never
+                        // taken, so that attempt fails as CRC_Return would fail it.
+                        Ack_Byte = new byte[6];//ok response: length(1Byte) + func(1Byte) + data(2Byte) + sum(2Byte)
                         //异常请求：
                         //字节0：总字节数（固定为：4）＝字节1~字节3内容
                         //字节1：返回请求码=收到的请求码+80H；如请求码为01H，则返回请求码为81H
@@ -357,7 +356,7 @@ namespace SELRITOR.communication
                     {
                         cmd[0] = (byte)cmd.Length; //length
                         cmd[1] = (byte)CommandCode.ReadSV; //Func: 2F
-                        Ack_Byte = new byte[4];//ok response: length(1Byte) + func(1Byte) + error code(1Byte) + data(2Byte)
+                        Ack_Byte = new byte[6];//ok response: length(1Byte) + func(1Byte) + data(2Byte) + sum(2Byte)
                         //异常请求：
                         //字节0：总字节数（固定为：4）＝字节1~字节3内容
                         //字节1：返回请求码=收到的请求码+80H；如请求码为01H，则返回请求码为81H
@@ -425,7 +424,7 @@ namespace SELRITOR.communication
                     {
                         cmd[0] = (byte)cmd.Length; //length
                         cmd[1] = (byte)CommandCode.ReadPV; //Func: 3F
-                        Ack_Byte = new byte[4];//ok response: length(1Byte) + func(1Byte) + error code(1Byte) + data(2Byte)
+                        Ack_Byte = new byte[6];//ok response: length(1Byte) + func(1Byte) + data(2Byte) + sum(2Byte)
                         //异常请求：
                         //字节0：总字节数（固定为：4）＝字节1~字节3内容
                         //字节1：返回请求码=收到的请求码+80H；如请求码为01H，则返回请求码为81H

@@ -138,7 +138,7 @@ namespace PLC.Communication.Valve
         /// <returns></returns>
         public bool Reset()
         {
-            // Frame is [length, function code]. The reply is expected to be 3 bytes.
+            // Frame is [length, function code]. The reply is expected to be 4 bytes.
             byte[] Ack = new byte[2];
             bool b = false;
             // Simulation is static, so it switches every valve instance at once. It reports
@@ -158,7 +158,7 @@ namespace PLC.Communication.Valve
                         Ack[1] = (byte)CommandCode.Reset;
 
                         //环形通道ACK状态
-                        Ack_Byte = new byte[3];
+                        Ack_Byte = new byte[4];
                         for (int i = 0; i <= RepeatCount; i++)
                         {
 
@@ -224,7 +224,7 @@ namespace PLC.Communication.Valve
         /// <returns></returns>
         public bool ReadParameter(byte Num, ref Bit16_Base Data)
         {
-            // Frame is [length 3, function code, parameter number]. The reply is expected to be 4
+            // Frame is [length 3, function code, parameter number]. The reply is expected to be 6
             // bytes.
             byte[] Ack = new byte[3];
 
@@ -250,7 +250,7 @@ namespace PLC.Communication.Valve
                         Ack[2] = Num;
 
                         //环形通道ACK状态
-                        Ack_Byte = new byte[4];
+                        Ack_Byte = new byte[6];
                         for (int i = 0; i <= RepeatCount; i++)
                         {
 
@@ -311,8 +311,8 @@ namespace PLC.Communication.Valve
         /// <returns></returns>
         public bool ReadSV(ref Bit16_Base Data)
         {
-            // Frame is [length 2, function code]. The reply buffer is the frame length plus 2,
-            // which is 4 bytes.
+            // Frame is [length 2, function code]. The reply buffer is the data frame plus the 2 sum
+            // bytes, which is 6 bytes.
             byte[] Ack_Send = new byte[2];
 
             bool b = false;
@@ -333,7 +333,7 @@ namespace PLC.Communication.Valve
                         Ack_Send[1] = (byte)CommandCode.ReadSV;
 
                         //环形通道ACK状态,长度：数据帧长度+2byte
-                        Ack_Byte = new byte[4];
+                        Ack_Byte = new byte[6];
                         for (int i = 0; i <= RepeatCount; i++)
                         {
 
@@ -390,7 +390,7 @@ namespace PLC.Communication.Valve
         public bool ReadPV(ref Bit16_Base Data)
         {
             // Same exchange as ReadSV with a different function code. The reply is expected to be
-            // 4 bytes.
+            // 6 bytes.
             byte[] Ack_Send = new byte[2];
 
             bool b = false;
@@ -411,7 +411,7 @@ namespace PLC.Communication.Valve
                         Ack_Send[1] = (byte)CommandCode.ReadPV;
 
                         //环形通道ACK状态,长度：数据帧长度+2byte
-                        Ack_Byte = new byte[4];
+                        Ack_Byte = new byte[6];
                         for (int i = 0; i <= RepeatCount; i++)
                         {
                             DiscardInBuffer();
