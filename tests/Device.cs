@@ -46,7 +46,7 @@ namespace PLC.Tests
             StandIn.OutputDataReceived += (o, e) => { if (e.Data != null) lock (Lines) Lines.Add(e.Data); };
             StandIn.Start();
             StandIn.BeginOutputReadLine();
-            Assert.True(Until(() => Has("ready"), 20000), script + " did not start");
+            Assert.True(Until(() => Count("ready") > 0, 20000), script + " did not start");
         }
 
         private static string Root
@@ -58,11 +58,6 @@ namespace PLC.Tests
                     dir = Path.GetDirectoryName(dir.TrimEnd('/'));
                 return dir;
             }
-        }
-
-        public bool Has(string line)
-        {
-            lock (Lines) return Lines.Contains(line);
         }
 
         public int Count(string line)

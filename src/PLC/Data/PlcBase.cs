@@ -9,7 +9,6 @@ namespace PLC.Data
     /// </summary>
     public class PlcBase<T> where T : struct
     {
-        private readonly PLC.ShareMemoryType ShareType;
         private readonly string Name;
         /// <summary>
         /// The values of the block, index 0 to Count - 1.
@@ -24,11 +23,11 @@ namespace PLC.Data
         /// </summary>
         private static readonly object FileLock = new object();
 
+        /// <param name="ShareType">Local: the block lives in this process.</param>
         /// <param name="ReadFile">Load the block from its file when that file exists.</param>
         /// <param name="SaveFile">WriteFile saves the block to its file.</param>
         public PlcBase(PLC.ShareMemoryType ShareType, string Name, ushort Count, bool ReadFile, bool SaveFile)
         {
-            this.ShareType = ShareType;
             this.Name = Name;
             this.SaveFile = SaveFile;
             Bit_Base = new T[Count];

@@ -1,4 +1,3 @@
-using System.IO.Ports;
 using System.Runtime.CompilerServices;
 
 namespace PLC.Communication.Modbus
@@ -28,18 +27,13 @@ namespace PLC.Communication.Modbus
         }
 
         /// <summary>
-        /// Derived devices (BrtEncoderModbus, ProportionalValveEPV) start here: the same 9600 8N1
-        /// settings with SerialPort's default port name. Set PortName before the first exchange.
+        /// Derived devices (BrtEncoderModbus, ProportionalValveEPV) start here: the 9600 8N1
+        /// settings with SerialPort's default port name, COM1. Set PortName before the first
+        /// exchange.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public ModbusRTU() : base()
+        public ModbusRTU() : this("COM1")
         {
-            this.Lock = new object();
-            this.NewLine = ((char)10).ToString();
-            this.BaudRate = 9600;
-            this.Parity = Parity.None;
-            this.DataBits = 8;
-            this.StopBits = StopBits.One;
         }
     }
 }

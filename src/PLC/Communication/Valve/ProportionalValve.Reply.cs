@@ -16,7 +16,7 @@ namespace PLC.Communication.Valve
         {
             data = new Bit16_Base();
             int count = request[1] == (byte)CommandCode.Reset ? 3 : 5;
-            if (reply == null || reply.Length < count + 1 || reply[0] != count || reply[1] != request[1])
+            if (reply.Length < count + 1 || reply[0] != count || reply[1] != request[1])
                 return false;
             ushort sum = 0;
             for (int i = 0; i < count - 1; i++)

@@ -15,9 +15,8 @@ namespace PLC.Control.Main
         /// </summary>
         public event TickEventHandler Tick;
 
-        public readonly string Tag;
-        public int Interval;
-        private Thread TimerThread;
+        private readonly string Tag;
+        private readonly int Interval;
 
         public PLC_Timer(string Tag, int Interval)
         {
@@ -27,10 +26,7 @@ namespace PLC.Control.Main
 
         public void Start()
         {
-            if (TimerThread != null)
-                return;
-            TimerThread = new Thread(Run) { IsBackground = true, Name = "PLC_Timer." + Tag };
-            TimerThread.Start();
+            new Thread(Run) { IsBackground = true, Name = "PLC_Timer." + Tag }.Start();
         }
 
         private void Run()
