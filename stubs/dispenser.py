@@ -2,16 +2,18 @@
 """Stand-in for the ML808GX dispenser: not a device model, a selected channel and each channel's
 pressure and time, on the device end of a pseudo-terminal pair (9600 8N1).
 
-Usage: /usr/bin/python3 stubs/dispenser.py PORT
+Usage: /usr/bin/python3 stubs/dispenser.py PORT [DELAY]
 ENQ (05h) gets ACK (06h). A frame STX, length (two hex digits), command, sum (two hex digits),
 ETX whose length and sum follow ML808GX.FormatCommand is applied and answered STX "OK" ETX; a
 bad frame gets no answer. EOT (04h) is taken silently. CH selects the channel, PH, DH and SC set
 a channel's pressure (tenths) and time (ms); the other commands are only logged. After AH, the
-host's next ACK gets a data frame with the selected channel's pressure in tenths at offsets 7-10
-and its time in ms at offsets 13-16. Prints each command it takes.
+host's next ACK gets a data frame, DELAY seconds (default 0) later, with the selected channel's
+pressure in tenths at offsets 7-10 and its time in ms at offsets 13-16. Prints each command it
+takes.
 """
 import os
 import sys
+import time
 import tty
 
 STX, ETX, EOT, ENQ, ACK = 0x02, 0x03, 0x04, 0x05, 0x06
@@ -39,6 +41,7 @@ def main():
     tty.setraw(fd)
     channel, pressure, time_ms = 0, {}, {}
     status_pending = False
+    delay = float(sys.argv[2]) if len(sys.argv) > 2 else 0
     print("ready", flush=True)
     while True:
         byte = os.read(fd, 1)[0]
@@ -46,6 +49,7 @@ def main():
             os.write(fd, bytes([ACK]))
         elif byte == ACK and status_pending:
             status_pending = False
+            time.sleep(delay)
             data = "D0PH%04dDH%04d" % (pressure.get(channel, 0), time_ms.get(channel, 0))
             os.write(fd, format_command(data))
         elif byte == STX:

@@ -103,13 +103,20 @@ namespace PLC.Tests
         [Fact]
         public void ReadStatusGivesTheChannelsPressureAndTime()
         {
-            using (Device dispenser = new Device("dispenser.py"))
+            // The stand-in sends the data frame 300 ms after the ACK that asks for it.
+            using (Device dispenser = new Device("dispenser.py", "0.3"))
             using (ML808GX port = Open(dispenser.Host))
             {
                 Assert.True(port.SelectChannel(7));
                 Assert.True(port.SetPressure(7, 250.5));
                 Assert.True(port.SetTime(7, 1.234));
+                // Another thread's command, sent while ReadStatus waits for its data, waits its turn.
+                bool selected = false;
+                Thread other = new Thread(() => { Thread.Sleep(100); selected = port.SelectChannel(8); });
+                other.Start();
                 Assert.True(port.ReadStatus());
+                other.Join();
+                Assert.True(selected);
                 Assert.Equal(250.5, port.Press);
                 Assert.Equal(1.234, port.Time);
             }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Threading;
 using PLC.Communication.Meter;
 using Xunit;
 
@@ -78,6 +79,38 @@ namespace PLC.Tests
             BrtEncoderModbus restarted = new BrtEncoderModbus(1);
             Assert.Equal(7, restarted.EncodeValue[0].Circle);
             Assert.Equal(333, restarted.EncodeValue[0].Value);
+        }
+
+        [Fact]
+        public void NeitherAZeroNorAFailedPollCountsAWrap()
+        {
+            BrtEncoderModbus encoder = new BrtEncoderModbus(1);
+            encoder.ModbusOpen(Port);
+            try
+            {
+                BrtEncoderModbus.Encode shaft = encoder.EncodeValue[0];
+                Move(encoder, 900);
+                // The reading drops to 0 while the zero waits for the device.
+                bool zeroed = false;
+                Thread zero = new Thread(() => zeroed = encoder.WriteEncoderZero(0));
+                zero.Start();
+                Thread.Sleep(300);
+                encoder.WriteSingleRegister(1, 0, 0);
+                zero.Join();
+                Assert.True(zeroed);
+                Thread.Sleep(200);
+                Assert.Equal(0, shaft.Circle);
+                Assert.Equal(0, shaft.Value);
+
+                Move(encoder, 400);
+                Move(encoder, 800);
+                // While an alarm is active the poll reads nothing.
+                lock (encoder) encoder.Alarm = true;
+                Thread.Sleep(200);
+                Assert.Equal(0, shaft.Circle);
+                Assert.Equal(800, shaft.Value);
+            }
+            finally { Close(encoder); }
         }
 
         [Fact]

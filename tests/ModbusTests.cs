@@ -122,6 +122,44 @@ namespace PLC.Tests
                     Assert.Equal(right ? new ushort[] { 9 } : new ushort[0], values);
                     Assert.Equal(!right, bus.Alarm);
                 }
+                // An exception reply to a coil or an input read.
+                foreach (byte function in new byte[] { 1, 2 })
+                {
+                    byte[] reply = { 1, (byte)(function | 0x80), 2 };
+                    Thread answer = Device.Answer(peer, 8, reply.Concat(ModbusRTU.CRC16(reply)).ToArray());
+                    BitArray bits = function == 1 ? bus.ReadCoils(1, 0, 8) : bus.ReadInputs(1, 0, 8);
+                    answer.Join();
+                    Assert.Equal(0, bits.Length);
+                    Assert.True(bus.Alarm);
+                }
+            }
+        }
+
+        [Fact]
+        public void AWriteAnsweredInTwoPartsPasses()
+        {
+            using (Device line = new Device())
+            using (SerialPort peer = new SerialPort(line.Far) { ReadTimeout = 3000 })
+            using (ModbusRTU bus = new ModbusRTU(line.Host))
+            {
+                peer.Open();
+                // Each write's request length, its function code and the write.
+                var writes = new (int, byte, System.Action)[]
+                {
+                    (11, 15, () => bus.WriteMultipleCoils(1, 0, new bool[10])),
+                    (8, 6, () => bus.WriteSingleRegister(1, 0, 7)),
+                    (13, 16, () => bus.WriteMultipleRegisters(1, 0, new ushort[2])),
+                };
+                foreach (var (requestLength, function, write) in writes)
+                {
+                    byte[] reply = { 1, function, 0, 0, 0, 1 };
+                    reply = reply.Concat(ModbusRTU.CRC16(reply)).ToArray();
+                    // The first byte alone, the rest 50 ms later.
+                    Thread answer = Device.Answer(peer, requestLength, reply.Take(1).ToArray(), reply.Skip(1).ToArray());
+                    write();
+                    answer.Join();
+                    Assert.False(bus.Alarm);
+                }
             }
         }
     }

@@ -31,7 +31,7 @@ namespace SELRITOR.communication
         /// port at a time.
         /// </summary>
         public object Lock;
-        protected internal byte[] Ack_Byte;
+        protected internal byte[] Ack_Byte = new byte[0];
 
         public ProportionalValve(int Com) : base("COM" + Com, 4800, Parity.None, 8, StopBits.One)
         {
@@ -142,9 +142,11 @@ namespace SELRITOR.communication
                     if (count >= Ack_Byte.Length)
                     {
                         // Ack_Byte is reassigned here on the port's event thread while a request
-                        // method polls it under Lock; this handler does not take Lock.
-                        Ack_Byte = new byte[count];
-                        Read(Ack_Byte, 0, count);
+                        // method polls it under Lock; this handler does not take Lock, so the
+                        // reply is read whole before it replaces Ack_Byte.
+                        byte[] reply = new byte[count];
+                        Read(reply, 0, count);
+                        Ack_Byte = reply;
                     }
                 }
             }
@@ -200,11 +202,6 @@ namespace SELRITOR.communication
                     {
                         cmd[0] = 0x02; //length
                         cmd[1] = (byte)CommandCode.Reset; //Func: 01
-                        // Setting Ack_Byte before writing gives MyDataReceived the minimum reply
-                        // length for this command, 4 bytes for a reset. It must happen before
-                        // Write, or a fast reply is compared against the previous request's
-                        // length.
-                        Ack_Byte = new byte[4];
                         // The loop runs RepeatCount + 1 times because the test is <=, so the
                         // default of 1 means one send plus one retry. With RepeatCount = 0 the
                         // command is sent once and no retry follows.
@@ -214,6 +211,11 @@ namespace SELRITOR.communication
                             // earlier attempt from being matched to this one.
                             DiscardInBuffer();
                             DiscardOutBuffer();
+                            // Setting Ack_Byte before writing gives MyDataReceived the minimum
+                            // reply length for this command, 4 bytes for a reset. It must happen
+                            // before Write on every attempt, or a fast reply is compared against
+                            // the length of the previous request or of an earlier, longer reply.
+                            Ack_Byte = new byte[4];
                             Write(cmd, 0, cmd.Length);
                             Thread.Sleep(3);
                             // ReturnDelay counts polls, each followed by a 1 ms sleep, so the
@@ -282,9 +284,6 @@ namespace SELRITOR.communication
                         cmd[0] = (byte)cmd.Length; //length 
                         cmd[1] = (byte)CommandCode.ReadParameter; //Func: 0D
                         cmd[2] = Num;
-                        // Six bytes is a whole data reply. The five-byte error reply is never
-                        // taken, so that attempt fails as CRC_Return would fail it.
-                        Ack_Byte = new byte[6];//ok response: length(1Byte) + func(1Byte) + data(2Byte) + sum(2Byte)
                         //异常请求：
                         //字节0：总字节数（固定为：4）＝字节1~字节3内容
                         //字节1：返回请求码=收到的请求码+80H；如请求码为01H，则返回请求码为81H
@@ -295,6 +294,9 @@ namespace SELRITOR.communication
                         {
                             DiscardInBuffer();
                             DiscardOutBuffer();
+                            // Six bytes is a whole data reply. The five-byte error reply is never
+                            // taken, so that attempt fails as CRC_Return would fail it.
+                            Ack_Byte = new byte[6];//ok response: length(1Byte) + func(1Byte) + data(2Byte) + sum(2Byte)
                             Write(cmd, 0, cmd.Length);
                             // The wait after sending is 10 ms here against 3 ms for reset, before
                             // polling starts.
@@ -356,7 +358,6 @@ namespace SELRITOR.communication
                     {
                         cmd[0] = (byte)cmd.Length; //length
                         cmd[1] = (byte)CommandCode.ReadSV; //Func: 2F
-                        Ack_Byte = new byte[6];//ok response: length(1Byte) + func(1Byte) + data(2Byte) + sum(2Byte)
                         //异常请求：
                         //字节0：总字节数（固定为：4）＝字节1~字节3内容
                         //字节1：返回请求码=收到的请求码+80H；如请求码为01H，则返回请求码为81H
@@ -368,6 +369,7 @@ namespace SELRITOR.communication
                         {
                             DiscardInBuffer();
                             DiscardOutBuffer();
+                            Ack_Byte = new byte[6];//ok response: length(1Byte) + func(1Byte) + data(2Byte) + sum(2Byte)
                             Write(cmd, 0, cmd.Length);
                             Thread.Sleep(10);
                             for (int j = 0; j < ReturnDelay; j++)
@@ -424,7 +426,6 @@ namespace SELRITOR.communication
                     {
                         cmd[0] = (byte)cmd.Length; //length
                         cmd[1] = (byte)CommandCode.ReadPV; //Func: 3F
-                        Ack_Byte = new byte[6];//ok response: length(1Byte) + func(1Byte) + data(2Byte) + sum(2Byte)
                         //异常请求：
                         //字节0：总字节数（固定为：4）＝字节1~字节3内容
                         //字节1：返回请求码=收到的请求码+80H；如请求码为01H，则返回请求码为81H
@@ -436,6 +437,7 @@ namespace SELRITOR.communication
                         {
                             DiscardInBuffer();
                             DiscardOutBuffer();
+                            Ack_Byte = new byte[6];//ok response: length(1Byte) + func(1Byte) + data(2Byte) + sum(2Byte)
                             Write(cmd, 0, cmd.Length);
                             Thread.Sleep(10);
                             for (int j = 0; j < ReturnDelay; j++)

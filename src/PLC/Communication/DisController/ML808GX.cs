@@ -33,7 +33,7 @@ namespace PLC.Communication.DisController
         public object Lock = new object();
 
         /// <summary>ACK(6) 등 수신 응답</summary> 
-        protected internal byte[] Ack_Byte;
+        protected internal byte[] Ack_Byte = new byte[0];
 
         #region [초기화]
         public ML808GX(string portName)
@@ -64,11 +64,13 @@ namespace PLC.Communication.DisController
                 // The length of Ack_Byte, set by the caller before it waits, is the minimum number
                 // of buffered bytes that triggers a read. The read then replaces Ack_Byte with
                 // everything buffered. Callers size it this way: 1 for the ENQ reply, 4 for a
-                // command reply (STX "OK" ETX) and 20 for status data.
+                // command reply (STX "OK" ETX) and 20 for status data. The reply is read whole
+                // before it replaces Ack_Byte, so a waiting caller never sees it half filled.
                 if (IsOpen && BytesToRead >= Ack_Byte.Length)
                 {
-                    Ack_Byte = new byte[BytesToRead];
-                    Read(Ack_Byte, 0, Ack_Byte.Length);
+                    byte[] reply = new byte[BytesToRead];
+                    Read(reply, 0, reply.Length);
+                    Ack_Byte = reply;
                 }
             }
             catch (Exception ex)
@@ -182,16 +184,17 @@ namespace PLC.Communication.DisController
                     if (!ENQ())
                         return false;
 
-                    // A 4-byte buffer, the size of the STX "OK" ETX reply that ACKCheck accepts,
-                    // makes DataReceived wait until at least 4 bytes are buffered before it
-                    // replaces Ack_Byte.
-                    Ack_Byte = new byte[4];
                     // The loop runs RepeatCount + 1 times, so the default of 1 gives one send plus
                     // one retry.
                     for (int i = 0; i <= RepeatCount; i++)
                     {
                         DiscardInBuffer();
                         DiscardOutBuffer();
+                        // A 4-byte buffer, the size of the STX "OK" ETX reply that ACKCheck
+                        // accepts, makes DataReceived wait until at least 4 bytes are buffered
+                        // before it replaces Ack_Byte. It is set on every attempt, so a longer
+                        // reply to an earlier attempt does not raise that threshold.
+                        Ack_Byte = new byte[4];
                         // The frame is rebuilt on every attempt and resent in full.
                         string sCommand = FormatCommand(CommandString);
                         Write(sCommand);
@@ -653,47 +656,52 @@ namespace PLC.Communication.DisController
         {
             if (Simulation)
                 return true;
-            if (SendCommand("AH"))
+            // The lock is held from AH to the data frame, so another command cannot reset the
+            // reply buffer or the port buffers while this one waits for its data.
+            lock (Lock)
             {
-                // After AH is acknowledged, the device sends its data when it receives ACK. The
-                // 20-byte buffer makes DataReceived wait for at least 20 bytes.
-                Ack_Byte = new byte[20];
-                DiscardInBuffer();
-                DiscardOutBuffer();
-
-                // 0x06 (ACK) asks the device for the pending data frame.
-                Write(new byte[] { 6 }, 0, 1);
-                System.Threading.Thread.Sleep(2);
-                for (int i = 0; i < this.ReturnDelay; i++)
+                if (SendCommand("AH"))
                 {
-                    // A leading STX marks that the data frame has arrived.
-                    if (Ack_Byte[0] == 2)
+                    // After AH is acknowledged, the device sends its data when it receives ACK. The
+                    // 20-byte buffer makes DataReceived wait for at least 20 bytes.
+                    Ack_Byte = new byte[20];
+                    DiscardInBuffer();
+                    DiscardOutBuffer();
+
+                    // 0x06 (ACK) asks the device for the pending data frame.
+                    Write(new byte[] { 6 }, 0, 1);
+                    System.Threading.Thread.Sleep(2);
+                    for (int i = 0; i < this.ReturnDelay; i++)
                     {
-                        string receivedData = Encoding.ASCII.GetString(Ack_Byte);
+                        // A leading STX marks that the data frame has arrived.
+                        if (Ack_Byte[0] == 2)
+                        {
+                            string receivedData = Encoding.ASCII.GetString(Ack_Byte);
 
-                        // The fields are fixed-position ASCII digits. Four digits at offset 7 give
-                        // pressure in tenths ("0123" becomes 12.3). Four digits at offset 13 give
-                        // time in milliseconds ("0500" becomes 0.5). A frame with non-digit
-                        // characters there makes int.Parse throw.
-                        Press = int.Parse(receivedData.Substring(7, 4)) / 10.0;
-                        Time = int.Parse(receivedData.Substring(13, 4)) / 1000.0;
+                            // The fields are fixed-position ASCII digits. Four digits at offset 7 give
+                            // pressure in tenths ("0123" becomes 12.3). Four digits at offset 13 give
+                            // time in milliseconds ("0500" becomes 0.5). A frame with non-digit
+                            // characters there makes int.Parse throw.
+                            Press = int.Parse(receivedData.Substring(7, 4)) / 10.0;
+                            Time = int.Parse(receivedData.Substring(13, 4)) / 1000.0;
 
-                        Alarm = false;
-                        this.Write(new byte[] { 4 }, 0, 1);
-                        return true;
+                            Alarm = false;
+                            this.Write(new byte[] { 4 }, 0, 1);
+                            return true;
+                        }
+                        System.Threading.Thread.Sleep(1);
                     }
-                    System.Threading.Thread.Sleep(1);
+                    // On timeout, Press and Time keep their previous values. Only a failed AH resets
+                    // them to 0.
+                    Alarm = true;
+                    return false;
                 }
-                // On timeout, Press and Time keep their previous values. Only a failed AH resets
-                // them to 0.
-                Alarm = true;
-                return false;
-            }
-            else
-            {
-                Press = 0;
-                Time = 0;
-                return false;
+                else
+                {
+                    Press = 0;
+                    Time = 0;
+                    return false;
+                }
             }
         }
         #endregion [Command 처리]

@@ -166,9 +166,9 @@ namespace PLC.Communication.Meter
 
         public ushort ReadEncoderValue1(ushort EncoderNo)
         {
-            // Returns 0 when the port is closed, an alarm is active or the read throws, so a
-            // caller cannot tell a failure from a real zero.
-            ushort vValue = 0;
+            // Returns the last stored reading when the port is closed, an alarm is active or the
+            // read throws, so a failed poll changes neither the reading nor the turn count.
+            ushort vValue = (ushort)EncodeValue[EncoderNo].Value;
             try
             {
                 lock (this)
@@ -221,8 +221,10 @@ namespace PLC.Communication.Meter
                         System.Threading.Thread.Sleep(DefaultTimeout);
                         // If the reading after zeroing is already past half a turn, it sits just
                         // below the wrap point, so the turn count starts at -1. The total then
-                        // comes out near zero, not near a full turn.
-                        if (ReadHoldingRegisters((byte)(EncoderNo + 1), 0, 1)[0] > PPR / 2)
+                        // comes out near zero, not near a full turn. The reading is stored too,
+                        // so the next poll compares against it and counts no false wrap.
+                        EncodeValue[EncoderNo].Value = ReadHoldingRegisters((byte)(EncoderNo + 1), 0, 1)[0];
+                        if (EncodeValue[EncoderNo].Value > PPR / 2)
                             EncodeValue[EncoderNo].Circle = -1;
                         else
                             EncodeValue[EncoderNo].Circle = 0;

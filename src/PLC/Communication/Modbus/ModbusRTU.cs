@@ -145,9 +145,16 @@ namespace PLC.Communication.Modbus
                         {
                             byte[] response = new byte[base.BytesToRead];
                             this.Read(response, 0, response.Length);
-                            BitArray array = ParseBits(response);
-                            this.Alarm = false;
-                            return array;
+                            // An exception reply or another slave's answer sets Alarm, as in
+                            // the register reads.
+                            if (CheckResponse(data, response))
+                            {
+                                BitArray array = ParseBits(response);
+                                this.Alarm = false;
+                                return array;
+                            }
+                            this.Alarm = true;
+                            return new BitArray(0);
                         }
                         Thread.Sleep(1);
                     }
@@ -181,9 +188,16 @@ namespace PLC.Communication.Modbus
                         {
                             byte[] response = new byte[base.BytesToRead];
                             this.Read(response, 0, response.Length);
-                            BitArray array = ParseBits(response);
-                            this.Alarm = false;
-                            return array;
+                            // An exception reply or another slave's answer sets Alarm, as in
+                            // the register reads.
+                            if (CheckResponse(data, response))
+                            {
+                                BitArray array = ParseBits(response);
+                                this.Alarm = false;
+                                return array;
+                            }
+                            this.Alarm = true;
+                            return new BitArray(0);
                         }
                         Thread.Sleep(1);
                     }
@@ -329,9 +343,10 @@ namespace PLC.Communication.Modbus
                     this.SendDataMethod(headerData);
                     for (int num = 0; num < 0x3e8; num++)
                     {
-                        // Any buffered byte triggers a read. If the address and function do not
-                        // match, the loop keeps polling until the 1000 tries run out.
-                        if (base.BytesToRead > 0)
+                        // Two buffered bytes, the address and function that CheckResponse reads,
+                        // trigger a read. If they do not match, the loop keeps polling until the
+                        // 1000 tries run out.
+                        if (base.BytesToRead > 1)
                         {
                             byte[] response = new byte[base.BytesToRead];
                             this.Read(response, 0, response.Length);
@@ -367,7 +382,7 @@ namespace PLC.Communication.Modbus
                     this.SendDataMethod(data);
                     for (int num = 0; num < 0x3e8; num++)
                     {
-                        if (base.BytesToRead > 0)
+                        if (base.BytesToRead > 1)
                         {
                             byte[] response = new byte[base.BytesToRead];
                             this.Read(response, 0, response.Length);
@@ -403,7 +418,7 @@ namespace PLC.Communication.Modbus
                     this.SendDataMethod(headerData);
                     for (int num = 0; num < 0x3e8; num++)
                     {
-                        if (base.BytesToRead > 0)
+                        if (base.BytesToRead > 1)
                         {
                             byte[] response = new byte[base.BytesToRead];
                             this.Read(response, 0, response.Length);

@@ -12,7 +12,7 @@ namespace PLC.Communication.Valve
         /// <summary>
         /// ACK状态
         /// </summary>
-        protected internal byte[] Ack_Byte;
+        protected internal byte[] Ack_Byte = new byte[0];
       
         /// <summary>
         /// 是否启用仿真
@@ -109,7 +109,7 @@ namespace PLC.Communication.Valve
         /// Each command sets Ack_Byte to the reply length it expects before sending. This handler
         /// replaces the buffer only once at least that many bytes are waiting, so a partial reply
         /// is left in the driver until it is complete. The new array is sized to all bytes waiting,
-        /// so it can be longer than expected.
+        /// so it can be longer than expected, and it replaces Ack_Byte only once it is read whole.
         /// </summary>
         private void DataReceivedHandler(object o,SerialDataReceivedEventArgs s)
         { 
@@ -119,8 +119,9 @@ namespace PLC.Communication.Valve
                 {
                     if (this.BytesToRead >= Ack_Byte.Length)
                     {
-                        Ack_Byte = new byte[this.BytesToRead];
-                        this.Read(Ack_Byte,0, this.BytesToRead);
+                        byte[] reply = new byte[this.BytesToRead];
+                        this.Read(reply,0, reply.Length);
+                        Ack_Byte = reply;
                     }
                 }
             }
@@ -157,8 +158,6 @@ namespace PLC.Communication.Valve
                         //功能码
                         Ack[1] = (byte)CommandCode.Reset;
 
-                        //环形通道ACK状态
-                        Ack_Byte = new byte[4];
                         for (int i = 0; i <= RepeatCount; i++)
                         {
 
@@ -166,6 +165,8 @@ namespace PLC.Communication.Valve
                             // earlier attempt cannot be matched to this one.
                             DiscardInBuffer();
                             DiscardOutBuffer();
+                            //环形通道ACK状态
+                            Ack_Byte = new byte[4];
                             //将复位命令写入比例阀
                             this.Write(Ack, 0, Ack.Length);
                             //延迟保证ACK获取到
@@ -249,13 +250,13 @@ namespace PLC.Communication.Valve
                         //设定参数号
                         Ack[2] = Num;
 
-                        //环形通道ACK状态
-                        Ack_Byte = new byte[6];
                         for (int i = 0; i <= RepeatCount; i++)
                         {
 
                             DiscardInBuffer();
                             DiscardOutBuffer();
+                            //环形通道ACK状态
+                            Ack_Byte = new byte[6];
                             //将命令写入比例阀
                             this.Write(Ack, 0, Ack.Length);
                             //延迟保证ACK获取到
@@ -332,13 +333,13 @@ namespace PLC.Communication.Valve
                         //功能码
                         Ack_Send[1] = (byte)CommandCode.ReadSV;
 
-                        //环形通道ACK状态,长度：数据帧长度+2byte
-                        Ack_Byte = new byte[6];
                         for (int i = 0; i <= RepeatCount; i++)
                         {
 
                             DiscardInBuffer();
                             DiscardOutBuffer();
+                            //环形通道ACK状态,长度：数据帧长度+2byte
+                            Ack_Byte = new byte[6];
                             //将命令写入比例阀
                             this.Write(Ack_Send, 0, Ack_Send.Length);
                             //延迟保证ACK获取到
@@ -410,12 +411,12 @@ namespace PLC.Communication.Valve
                         //功能码
                         Ack_Send[1] = (byte)CommandCode.ReadPV;
 
-                        //环形通道ACK状态,长度：数据帧长度+2byte
-                        Ack_Byte = new byte[6];
                         for (int i = 0; i <= RepeatCount; i++)
                         {
                             DiscardInBuffer();
                             DiscardOutBuffer();
+                            //环形通道ACK状态,长度：数据帧长度+2byte
+                            Ack_Byte = new byte[6];
                             //将命令写入比例阀
                             this.Write(Ack_Send, 0, Ack_Send.Length);
                             //延迟保证ACK获取到
