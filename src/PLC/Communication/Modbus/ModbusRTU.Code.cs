@@ -1,5 +1,3 @@
-using System.Runtime.CompilerServices;
-
 namespace PLC.Communication.Modbus
 {
     public partial class ModbusRTU
@@ -31,7 +29,6 @@ namespace PLC.Communication.Modbus
         /// settings with SerialPort's default port name, COM1. Set PortName before the first
         /// exchange.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public ModbusRTU() : this("COM1")
         {
         }

@@ -1,10 +1,8 @@
-using PLC.Data;
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO.Ports;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Threading;
 
 namespace PLC.Communication.Modbus
@@ -24,7 +22,6 @@ namespace PLC.Communication.Modbus
         /// </summary>
         public object Lock;
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public ModbusRTU(string portName) : base(portName, 9600, Parity.None, 8, StopBits.One)
         {
             this.Lock = new object();
@@ -38,7 +35,6 @@ namespace PLC.Communication.Modbus
             this.StopBits = StopBits.One;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public ModbusRTU(string portName, int baudRate) : base(portName, baudRate, Parity.None, 8, StopBits.One)
         {
             this.Lock = new object();
@@ -50,7 +46,6 @@ namespace PLC.Communication.Modbus
             this.StopBits = StopBits.One;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public ModbusRTU(string portName, int baudRate, Parity parity) : base(portName, baudRate, parity, 8, StopBits.One)
         {
             this.Lock = new object();
@@ -62,7 +57,6 @@ namespace PLC.Communication.Modbus
             this.StopBits = StopBits.One;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public ModbusRTU(string portName, int baudRate, Parity parity, int dataBits) : base(portName, baudRate, parity, dataBits, StopBits.One)
         {
             this.Lock = new object();
@@ -74,7 +68,6 @@ namespace PLC.Communication.Modbus
             this.StopBits = StopBits.One;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public ModbusRTU(string portName, int baudRate, Parity parity, int dataBits, StopBits stopBits) : base(portName, baudRate, parity, dataBits, stopBits)
         {
             this.Lock = new object();
@@ -86,7 +79,6 @@ namespace PLC.Communication.Modbus
             this.StopBits = stopBits;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void SendDataMethod(byte[] data)
         {
             // The port is opened lazily on the first send. If opening fails, the exception reaches
@@ -111,7 +103,6 @@ namespace PLC.Communication.Modbus
         /// Compares only the slave address and the function code. A Modbus exception reply sets the
         /// high bit of the function code, so it fails this check.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private bool CheckResponse(byte[] request, byte[] response)
         {
             if (request[0] != response[0])
@@ -125,7 +116,6 @@ namespace PLC.Communication.Modbus
             return true;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public BitArray ReadCoils(byte slaveAddress, ushort startAddress, ushort numberOfPoints)
         {
             lock (this.Lock)
@@ -173,7 +163,6 @@ namespace PLC.Communication.Modbus
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public BitArray ReadInputs(byte slaveAddress, ushort startAddress, ushort numberOfPoints)
         {
             lock (this.Lock)
@@ -213,7 +202,6 @@ namespace PLC.Communication.Modbus
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public ushort[] ReadInputRegisters(byte slaveAddress, ushort startAddress, ushort numberOfPoints)
         {
             lock (this.Lock)
@@ -255,7 +243,6 @@ namespace PLC.Communication.Modbus
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public ushort[] ReadHoldingRegisters(byte slaveAddress, ushort startAddress, ushort numberOfPoints)
         {
             lock (this.Lock)
@@ -293,7 +280,6 @@ namespace PLC.Communication.Modbus
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void WriteSingleCoil(byte slaveAddress, ushort startAddress, bool value)
         {
             lock (this.Lock)
@@ -332,7 +318,6 @@ namespace PLC.Communication.Modbus
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void WriteMultipleCoils(byte slaveAddress, ushort startAddress, bool[] data)
         {
             lock (this.Lock)
@@ -371,7 +356,6 @@ namespace PLC.Communication.Modbus
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void WriteSingleRegister(byte slaveAddress, ushort startAddress, ushort value)
         {
             lock (this.Lock)
@@ -407,7 +391,6 @@ namespace PLC.Communication.Modbus
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void WriteMultipleRegisters(byte slaveAddress, ushort startAddress, ushort[] data)
         {
             lock (this.Lock)
@@ -443,13 +426,11 @@ namespace PLC.Communication.Modbus
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static byte[] BuildReadRequest(byte slaveAddress, ReadFunctionCode functionCode, ushort startAddress, ushort numberOfPoints)
         {
             return CreateReadFrame(slaveAddress, functionCode, startAddress, numberOfPoints);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static byte[] BuildWriteRequest(byte slaveAddress, WriteFunctionCode functionCode, ushort startAddress, object value)
         {
             switch (functionCode)
@@ -470,7 +451,6 @@ namespace PLC.Communication.Modbus
             return null;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static byte[] CreateReadFrame(byte slaveAddress, ReadFunctionCode functionCode, ushort startAddress, ushort numberOfPoints)
         {
             // The frame is address, function, then start address and count as big-endian 16-bit
@@ -491,7 +471,6 @@ namespace PLC.Communication.Modbus
             return list.ToArray();
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static byte[] CreateWriteSingleCoilFrame(byte slaveAddress, ushort startAddress, bool value)
         {
             List<byte> list = new List<byte> { slaveAddress, 5 };
@@ -509,7 +488,6 @@ namespace PLC.Communication.Modbus
             return list.ToArray().Concat(CRC16(list)).ToArray();
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static byte[] CreateWriteSingleRegisterFrame(byte slaveAddress, ushort startAddress, ushort value)
         {
             byte num = slaveAddress;
@@ -526,7 +504,6 @@ namespace PLC.Communication.Modbus
             return data.Concat(CRC16(data)).ToArray();
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static byte[] CreateWriteMultipleCoilsFrame(byte slaveAddress, ushort startAddress, IEnumerable<bool> values)
         {
             List<byte> list = new List<byte> { slaveAddress, 15 };
@@ -564,7 +541,6 @@ namespace PLC.Communication.Modbus
             return list.ToArray().Concat(CRC16(list)).ToArray();
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static byte[] CreateWriteMultipleRegistersFrame(byte slaveAddress, ushort startAddress, IEnumerable<ushort> values)
         {
             List<byte> list = new List<byte>();
@@ -597,7 +573,6 @@ namespace PLC.Communication.Modbus
             return collection.ToArray().Concat(CRC16(collection)).ToArray();
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static byte PackBits(IEnumerable<bool> bits)
         {
             // Bit position follows enumeration order. For example, true, false, true packs to
@@ -615,7 +590,6 @@ namespace PLC.Communication.Modbus
             return num;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static BitArray ParseBits(byte[] response)
         {
             // Byte 2 is the byte count, and the data starts at byte 3. BitArray maps bit 0 of the
@@ -624,7 +598,6 @@ namespace PLC.Communication.Modbus
             return new BitArray(response.Skip<byte>(3).Take<byte>(Convert.ToInt32(response[2])).ToArray<byte>());
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static List<ushort> ParseRegisters(byte[] response)
         {
             List<ushort> list = new List<ushort>();
@@ -641,7 +614,6 @@ namespace PLC.Communication.Modbus
             return list;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static byte[] CRC16(byte[] data)
         {
             int num = data.Length;
@@ -676,7 +648,6 @@ namespace PLC.Communication.Modbus
             return new byte[2];
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static byte[] CRC16(List<byte> data)
         {
             int count = data.Count;
