@@ -25,11 +25,10 @@ namespace PLC.Communication.Modbus
         public ModbusRTU(string portName) : base(portName, 9600, Parity.None, 8, StopBits.One)
         {
             this.Lock = new object();
-            // Line feed, character 10.
-            this.NewLine = ((char)10).ToString();
+            this.NewLine = "\n";
             this.PortName = portName;
-            // 0x2580 is 9600, the same baud rate passed to the base constructor.
-            this.BaudRate = 0x2580;
+            // The same baud rate passed to the base constructor.
+            this.BaudRate = 9600;
             this.Parity = Parity.None;
             this.DataBits = 8;
             this.StopBits = StopBits.One;
@@ -38,7 +37,7 @@ namespace PLC.Communication.Modbus
         public ModbusRTU(string portName, int baudRate) : base(portName, baudRate, Parity.None, 8, StopBits.One)
         {
             this.Lock = new object();
-            this.NewLine = ((char)10).ToString();
+            this.NewLine = "\n";
             this.PortName = portName;
             this.BaudRate = baudRate;
             this.Parity = Parity.None;
@@ -49,7 +48,7 @@ namespace PLC.Communication.Modbus
         public ModbusRTU(string portName, int baudRate, Parity parity) : base(portName, baudRate, parity, 8, StopBits.One)
         {
             this.Lock = new object();
-            this.NewLine = ((char)10).ToString();
+            this.NewLine = "\n";
             this.PortName = portName;
             this.BaudRate = baudRate;
             this.Parity = parity;
@@ -60,7 +59,7 @@ namespace PLC.Communication.Modbus
         public ModbusRTU(string portName, int baudRate, Parity parity, int dataBits) : base(portName, baudRate, parity, dataBits, StopBits.One)
         {
             this.Lock = new object();
-            this.NewLine = ((char)10).ToString();
+            this.NewLine = "\n";
             this.PortName = portName;
             this.BaudRate = baudRate;
             this.Parity = parity;
@@ -71,7 +70,7 @@ namespace PLC.Communication.Modbus
         public ModbusRTU(string portName, int baudRate, Parity parity, int dataBits, StopBits stopBits) : base(portName, baudRate, parity, dataBits, stopBits)
         {
             this.Lock = new object();
-            this.NewLine = ((char)10).ToString();
+            this.NewLine = "\n";
             this.PortName = portName;
             this.BaudRate = baudRate;
             this.Parity = parity;
@@ -96,7 +95,7 @@ namespace PLC.Communication.Modbus
             }
             this.Write(data, 0, data.Length);
             // Gives the slave a short head start before the caller begins polling BytesToRead.
-            Thread.Sleep(5);
+            Thread.Sleep(SlaveWaitMilliseconds);
         }
 
         /// <summary>
@@ -124,9 +123,10 @@ namespace PLC.Communication.Modbus
                 {
                     byte[] data = BuildReadRequest(slaveAddress, ReadFunctionCode.READ_COILS, startAddress, numberOfPoints);
                     this.SendDataMethod(data);
-                    // Up to 1000 polls with about 1 ms sleeps, so this waits roughly one second or
-                    // more. A timeout returns an empty BitArray and leaves Alarm unchanged.
-                    for (int num = 0; num < 0x3e8; num++)
+                    // Up to DefaultTimeout (1000) polls with about 1 ms sleeps, so this waits roughly
+                    // one second or more. A timeout returns an empty BitArray and leaves Alarm
+                    // unchanged.
+                    for (int num = 0; num < DefaultTimeout; num++)
                     {
                         // A reply has three header bytes (address, function, byte count) followed
                         // by one data byte per eight points, rounded up. For example, 10 coils
@@ -171,7 +171,7 @@ namespace PLC.Communication.Modbus
                 {
                     byte[] data = BuildReadRequest(slaveAddress, ReadFunctionCode.READ_DISCRETE_INPUTS, startAddress, numberOfPoints);
                     this.SendDataMethod(data);
-                    for (int num = 0; num < 0x3e8; num++)
+                    for (int num = 0; num < DefaultTimeout; num++)
                     {
                         if (base.BytesToRead >= (((numberOfPoints + 7) / 8) + 3))
                         {
@@ -210,7 +210,7 @@ namespace PLC.Communication.Modbus
                 {
                     byte[] data = BuildReadRequest(slaveAddress, ReadFunctionCode.READ_INPUT_REGISTERS, startAddress, numberOfPoints);
                     this.SendDataMethod(data);
-                    for (int num = 0; num < 0x3e8; num++)
+                    for (int num = 0; num < DefaultTimeout; num++)
                     {
                         // Three header bytes plus two bytes per register. For example, 4 registers
                         // need 4 * 2 + 3 = 11 bytes.
@@ -251,7 +251,7 @@ namespace PLC.Communication.Modbus
                 {
                     byte[] data = BuildReadRequest(slaveAddress, ReadFunctionCode.READ_HOLDING_REGISTERS, startAddress, numberOfPoints);
                     this.SendDataMethod(data);
-                    for (int num = 0; num < 0x3e8; num++)
+                    for (int num = 0; num < DefaultTimeout; num++)
                     {
                         if (base.BytesToRead >= ((numberOfPoints * 2) + 3))
                         {
@@ -288,7 +288,7 @@ namespace PLC.Communication.Modbus
                 {
                     byte[] data = CreateWriteSingleCoilFrame(slaveAddress, startAddress, value);
                     this.SendDataMethod(data);
-                    for (int num = 0; num < 0x3e8; num++)
+                    for (int num = 0; num < DefaultTimeout; num++)
                     {
                         // This waits for at least two bytes, enough for the address and function
                         // code that CheckResponse reads. If the bytes do not match, the loop reads
@@ -326,7 +326,7 @@ namespace PLC.Communication.Modbus
                 {
                     byte[] headerData = CreateWriteMultipleCoilsFrame(slaveAddress, startAddress, data);
                     this.SendDataMethod(headerData);
-                    for (int num = 0; num < 0x3e8; num++)
+                    for (int num = 0; num < DefaultTimeout; num++)
                     {
                         // Two buffered bytes, the address and function that CheckResponse reads,
                         // trigger a read. If they do not match, the loop keeps polling until the
@@ -364,7 +364,7 @@ namespace PLC.Communication.Modbus
                 {
                     byte[] data = CreateWriteSingleRegisterFrame(slaveAddress, startAddress, value);
                     this.SendDataMethod(data);
-                    for (int num = 0; num < 0x3e8; num++)
+                    for (int num = 0; num < DefaultTimeout; num++)
                     {
                         if (base.BytesToRead > 1)
                         {
@@ -399,7 +399,7 @@ namespace PLC.Communication.Modbus
                 {
                     byte[] headerData = CreateWriteMultipleRegistersFrame(slaveAddress, startAddress, data);
                     this.SendDataMethod(headerData);
-                    for (int num = 0; num < 0x3e8; num++)
+                    for (int num = 0; num < DefaultTimeout; num++)
                     {
                         if (base.BytesToRead > 1)
                         {
@@ -473,7 +473,7 @@ namespace PLC.Communication.Modbus
 
         private static byte[] CreateWriteSingleCoilFrame(byte slaveAddress, ushort startAddress, bool value)
         {
-            List<byte> list = new List<byte> { slaveAddress, 5 };
+            List<byte> list = new List<byte> { slaveAddress, (byte)WriteFunctionCode.WRITE_SINGLE_COIL };
             byte[] bytes = BitConverter.GetBytes(startAddress);
             if (BitConverter.IsLittleEndian)
             {
@@ -491,7 +491,7 @@ namespace PLC.Communication.Modbus
         private static byte[] CreateWriteSingleRegisterFrame(byte slaveAddress, ushort startAddress, ushort value)
         {
             byte num = slaveAddress;
-            byte num2 = 6;
+            byte num2 = (byte)WriteFunctionCode.WRITE_SINGLE_REGISTER;
             byte[] bytes = BitConverter.GetBytes(startAddress);
             byte[] sourceArray = BitConverter.GetBytes(value);
             if (BitConverter.IsLittleEndian)
@@ -506,7 +506,7 @@ namespace PLC.Communication.Modbus
 
         private static byte[] CreateWriteMultipleCoilsFrame(byte slaveAddress, ushort startAddress, IEnumerable<bool> values)
         {
-            List<byte> list = new List<byte> { slaveAddress, 15 };
+            List<byte> list = new List<byte> { slaveAddress, (byte)WriteFunctionCode.WRITE_MULTIPLE_COILS };
             byte[] bytes = BitConverter.GetBytes(startAddress);
             // Convert.ToInt16 throws OverflowException above 32767 values. The catch block in the
             // public write method turns that into Alarm.
@@ -544,7 +544,7 @@ namespace PLC.Communication.Modbus
         private static byte[] CreateWriteMultipleRegistersFrame(byte slaveAddress, ushort startAddress, IEnumerable<ushort> values)
         {
             List<byte> list = new List<byte>();
-            List<byte> collection = new List<byte> { slaveAddress, 0x10 };
+            List<byte> collection = new List<byte> { slaveAddress, (byte)WriteFunctionCode.WRITE_MULTIPLE_REGISTERS };
             byte[] bytes = BitConverter.GetBytes(startAddress);
             byte[] sourceArray = BitConverter.GetBytes(Convert.ToInt16(values.Count<ushort>()));
             if (BitConverter.IsLittleEndian)
