@@ -126,7 +126,7 @@ namespace PLC.Communication.Modbus
                     // Up to DefaultTimeout (1000) polls with about 1 ms sleeps, so this waits roughly
                     // one second or more. A timeout returns an empty BitArray and leaves Alarm
                     // unchanged.
-                    for (int num = 0; num < DefaultTimeout; num++)
+                    for (int i = 0; i < DefaultTimeout; i++)
                     {
                         // A reply has three header bytes (address, function, byte count) followed
                         // by one data byte per eight points, rounded up. For example, 10 coils
@@ -171,7 +171,7 @@ namespace PLC.Communication.Modbus
                 {
                     byte[] data = BuildReadRequest(slaveAddress, ReadFunctionCode.READ_DISCRETE_INPUTS, startAddress, numberOfPoints);
                     this.SendDataMethod(data);
-                    for (int num = 0; num < DefaultTimeout; num++)
+                    for (int i = 0; i < DefaultTimeout; i++)
                     {
                         if (base.BytesToRead >= (((numberOfPoints + 7) / 8) + 3))
                         {
@@ -210,7 +210,7 @@ namespace PLC.Communication.Modbus
                 {
                     byte[] data = BuildReadRequest(slaveAddress, ReadFunctionCode.READ_INPUT_REGISTERS, startAddress, numberOfPoints);
                     this.SendDataMethod(data);
-                    for (int num = 0; num < DefaultTimeout; num++)
+                    for (int i = 0; i < DefaultTimeout; i++)
                     {
                         // Three header bytes plus two bytes per register. For example, 4 registers
                         // need 4 * 2 + 3 = 11 bytes.
@@ -251,7 +251,7 @@ namespace PLC.Communication.Modbus
                 {
                     byte[] data = BuildReadRequest(slaveAddress, ReadFunctionCode.READ_HOLDING_REGISTERS, startAddress, numberOfPoints);
                     this.SendDataMethod(data);
-                    for (int num = 0; num < DefaultTimeout; num++)
+                    for (int i = 0; i < DefaultTimeout; i++)
                     {
                         if (base.BytesToRead >= ((numberOfPoints * 2) + 3))
                         {
@@ -288,7 +288,7 @@ namespace PLC.Communication.Modbus
                 {
                     byte[] data = CreateWriteSingleCoilFrame(slaveAddress, startAddress, value);
                     this.SendDataMethod(data);
-                    for (int num = 0; num < DefaultTimeout; num++)
+                    for (int i = 0; i < DefaultTimeout; i++)
                     {
                         // This waits for at least two bytes, enough for the address and function
                         // code that CheckResponse reads. If the bytes do not match, the loop reads
@@ -326,7 +326,7 @@ namespace PLC.Communication.Modbus
                 {
                     byte[] headerData = CreateWriteMultipleCoilsFrame(slaveAddress, startAddress, data);
                     this.SendDataMethod(headerData);
-                    for (int num = 0; num < DefaultTimeout; num++)
+                    for (int i = 0; i < DefaultTimeout; i++)
                     {
                         // Two buffered bytes, the address and function that CheckResponse reads,
                         // trigger a read. If they do not match, the loop keeps polling until the
@@ -364,7 +364,7 @@ namespace PLC.Communication.Modbus
                 {
                     byte[] data = CreateWriteSingleRegisterFrame(slaveAddress, startAddress, value);
                     this.SendDataMethod(data);
-                    for (int num = 0; num < DefaultTimeout; num++)
+                    for (int i = 0; i < DefaultTimeout; i++)
                     {
                         if (base.BytesToRead > 1)
                         {
@@ -399,7 +399,7 @@ namespace PLC.Communication.Modbus
                 {
                     byte[] headerData = CreateWriteMultipleRegistersFrame(slaveAddress, startAddress, data);
                     this.SendDataMethod(headerData);
-                    for (int num = 0; num < DefaultTimeout; num++)
+                    for (int i = 0; i < DefaultTimeout; i++)
                     {
                         if (base.BytesToRead > 1)
                         {
@@ -456,17 +456,17 @@ namespace PLC.Communication.Modbus
             // The frame is address, function, then start address and count as big-endian 16-bit
             // values, then the CRC. That makes 8 bytes in all.
             List<byte> list = new List<byte> { slaveAddress, (byte)functionCode };
-            byte[] bytes = BitConverter.GetBytes(startAddress);
-            byte[] sourceArray = BitConverter.GetBytes(numberOfPoints);
+            byte[] addressBytes = BitConverter.GetBytes(startAddress);
+            byte[] countBytes = BitConverter.GetBytes(numberOfPoints);
             // BitConverter follows host order, so the bytes are reversed on little-endian hosts to
             // get network order.
             if (BitConverter.IsLittleEndian)
             {
-                Array.Reverse(bytes);
-                Array.Reverse(sourceArray);
+                Array.Reverse(addressBytes);
+                Array.Reverse(countBytes);
             }
-            list.AddRange(bytes);
-            list.AddRange(sourceArray);
+            list.AddRange(addressBytes);
+            list.AddRange(countBytes);
             list.AddRange(CRC16(list));
             return list.ToArray();
         }
@@ -474,120 +474,115 @@ namespace PLC.Communication.Modbus
         private static byte[] CreateWriteSingleCoilFrame(byte slaveAddress, ushort startAddress, bool value)
         {
             List<byte> list = new List<byte> { slaveAddress, (byte)WriteFunctionCode.WRITE_SINGLE_COIL };
-            byte[] bytes = BitConverter.GetBytes(startAddress);
+            byte[] addressBytes = BitConverter.GetBytes(startAddress);
             if (BitConverter.IsLittleEndian)
             {
-                Array.Reverse(bytes);
+                Array.Reverse(addressBytes);
             }
-            list.Add(bytes[0]);
-            list.Add(bytes[1]);
+            list.Add(addressBytes[0]);
+            list.Add(addressBytes[1]);
             // The single-coil value field is 0xFF00 for ON and 0x0000 for OFF. Other values are
             // not sent.
-            list.Add(value ? ((byte)0xff) : ((byte)0));
+            list.Add(value ? (byte)0xff : (byte)0);
             list.Add(0);
-            return list.ToArray().Concat(CRC16(list)).ToArray();
+            return list.Concat(CRC16(list)).ToArray();
         }
 
         private static byte[] CreateWriteSingleRegisterFrame(byte slaveAddress, ushort startAddress, ushort value)
         {
-            byte num = slaveAddress;
-            byte num2 = (byte)WriteFunctionCode.WRITE_SINGLE_REGISTER;
-            byte[] bytes = BitConverter.GetBytes(startAddress);
-            byte[] sourceArray = BitConverter.GetBytes(value);
+            byte[] addressBytes = BitConverter.GetBytes(startAddress);
+            byte[] valueBytes = BitConverter.GetBytes(value);
             if (BitConverter.IsLittleEndian)
             {
-                Array.Reverse(bytes);
-                Array.Reverse(sourceArray);
+                Array.Reverse(addressBytes);
+                Array.Reverse(valueBytes);
             }
-            byte[] data = new byte[] { num, num2 };
-            data = data.Concat(bytes.Concat(sourceArray).ToArray()).ToArray();
+            byte[] data = new byte[] { slaveAddress, (byte)WriteFunctionCode.WRITE_SINGLE_REGISTER };
+            data = data.Concat(addressBytes).Concat(valueBytes).ToArray();
             return data.Concat(CRC16(data)).ToArray();
         }
 
         private static byte[] CreateWriteMultipleCoilsFrame(byte slaveAddress, ushort startAddress, IEnumerable<bool> values)
         {
             List<byte> list = new List<byte> { slaveAddress, (byte)WriteFunctionCode.WRITE_MULTIPLE_COILS };
-            byte[] bytes = BitConverter.GetBytes(startAddress);
+            byte[] addressBytes = BitConverter.GetBytes(startAddress);
             // Convert.ToInt16 throws OverflowException above 32767 values. The catch block in the
             // public write method turns that into Alarm.
-            byte[] sourceArray = BitConverter.GetBytes(Convert.ToInt16(values.Count<bool>()));
+            byte[] countBytes = BitConverter.GetBytes(Convert.ToInt16(values.Count()));
             if (BitConverter.IsLittleEndian)
             {
-                Array.Reverse(bytes);
-                Array.Reverse(sourceArray);
+                Array.Reverse(addressBytes);
+                Array.Reverse(countBytes);
             }
-            list.Add(bytes[0]);
-            list.Add(bytes[1]);
-            list.Add(sourceArray[0]);
-            list.Add(sourceArray[1]);
-            List<byte> list2 = new List<byte>();
+            list.Add(addressBytes[0]);
+            list.Add(addressBytes[1]);
+            list.Add(countBytes[0]);
+            list.Add(countBytes[1]);
+            List<byte> dataBytes = new List<byte>();
             // Values are packed in groups of eight, with the first value of each group in bit 0.
             // For example, 10 coils produce 2 data bytes.
-            for (int i = 0; i < values.Count<bool>(); i += 8)
+            for (int i = 0; i < values.Count(); i += 8)
             {
-                List<bool> list3 = values.Skip<bool>(i).Take<bool>(8).ToList<bool>();
-                if (list3.Count != 8)
+                List<bool> bits = values.Skip(i).Take(8).ToList();
+                if (bits.Count != 8)
                 {
-                    int num4 = values.Count<bool>() % 8;
-                    list3 = values.Skip<bool>(i).Take<bool>(num4).ToList<bool>();
+                    int remainder = values.Count() % 8;
+                    bits = values.Skip(i).Take(remainder).ToList();
                 }
-                byte item = PackBits(list3);
-                list2.Add(item);
+                dataBytes.Add(PackBits(bits));
             }
             // This is the number of packed data bytes, not the number of coils.
-            byte num5 = (byte)list2.Count;
-            list.Add(num5);
-            list.AddRange(list2);
-            return list.ToArray().Concat(CRC16(list)).ToArray();
+            list.Add((byte)dataBytes.Count);
+            list.AddRange(dataBytes);
+            return list.Concat(CRC16(list)).ToArray();
         }
 
         private static byte[] CreateWriteMultipleRegistersFrame(byte slaveAddress, ushort startAddress, IEnumerable<ushort> values)
         {
-            List<byte> list = new List<byte>();
-            List<byte> collection = new List<byte> { slaveAddress, (byte)WriteFunctionCode.WRITE_MULTIPLE_REGISTERS };
-            byte[] bytes = BitConverter.GetBytes(startAddress);
-            byte[] sourceArray = BitConverter.GetBytes(Convert.ToInt16(values.Count<ushort>()));
+            List<byte> dataBytes = new List<byte>();
+            List<byte> list = new List<byte> { slaveAddress, (byte)WriteFunctionCode.WRITE_MULTIPLE_REGISTERS };
+            byte[] addressBytes = BitConverter.GetBytes(startAddress);
+            byte[] countBytes = BitConverter.GetBytes(Convert.ToInt16(values.Count()));
             if (BitConverter.IsLittleEndian)
             {
-                Array.Reverse(bytes);
-                Array.Reverse(sourceArray);
+                Array.Reverse(addressBytes);
+                Array.Reverse(countBytes);
             }
-            collection.AddRange(bytes);
-            collection.AddRange(sourceArray);
+            list.AddRange(addressBytes);
+            list.AddRange(countBytes);
             // Each register is written high byte first, matching the big-endian Modbus field
             // order.
-            foreach (ushort num in values)
+            foreach (ushort value in values)
             {
-                byte[] collection2 = BitConverter.GetBytes(num);
+                byte[] valueBytes = BitConverter.GetBytes(value);
                 if (BitConverter.IsLittleEndian)
                 {
-                    Array.Reverse(collection2);
+                    Array.Reverse(valueBytes);
                 }
-                list.AddRange(collection2);
+                dataBytes.AddRange(valueBytes);
             }
             // Convert.ToByte throws once the data exceeds 255 bytes, which is more than 127
             // registers. The caller's catch then sets Alarm.
-            byte num3 = Convert.ToByte(list.Count);
-            collection.Add(num3);
-            collection.AddRange(list);
-            return collection.ToArray().Concat(CRC16(collection)).ToArray();
+            list.Add(Convert.ToByte(dataBytes.Count));
+            list.AddRange(dataBytes);
+            return list.Concat(CRC16(list)).ToArray();
         }
 
         private static byte PackBits(IEnumerable<bool> bits)
         {
             // Bit position follows enumeration order. For example, true, false, true packs to
             // 0x05. Anything beyond eight items shifts past the byte and is lost in the cast.
-            byte num = 0;
-            int num2 = 0;
-            foreach (bool flag in bits)
+            byte packed = 0;
+            int bit = 0;
+            foreach (bool value in bits)
             {
-                if (flag)
+                if (value)
                 {
-                    num = (byte)(num | ((byte)(((int)1) << num2)));
+                    packed = (byte)(packed | (1 << bit));
                 }
-                num2++;
+                bit++;
             }
-            return num;
+            return packed;
         }
 
         private static BitArray ParseBits(byte[] response)
@@ -595,7 +590,7 @@ namespace PLC.Communication.Modbus
             // Byte 2 is the byte count, and the data starts at byte 3. BitArray maps bit 0 of the
             // first byte to index 0. The result length is byte count * 8, so 10 coils come back as
             // 16 bits.
-            return new BitArray(response.Skip<byte>(3).Take<byte>(Convert.ToInt32(response[2])).ToArray<byte>());
+            return new BitArray(response.Skip(3).Take(response[2]).ToArray());
         }
 
         private static List<ushort> ParseRegisters(byte[] response)
@@ -603,10 +598,10 @@ namespace PLC.Communication.Modbus
             List<ushort> list = new List<ushort>();
             // The loop trusts the byte count in the reply. If it exceeds the received length,
             // indexing throws, and the calling method's catch handles it.
-            int num = Convert.ToInt32(response[2]);
+            int byteCount = response[2];
             // Register data is big-endian on the wire. Each pair is swapped before BitConverter
             // reads it on the host. For example, bytes 0x01 0x02 give 0x0102.
-            for (int i = 3; i < (num + 3); i += 2)
+            for (int i = 3; i < byteCount + 3; i += 2)
             {
                 byte[] value = new byte[] { response[i + 1], response[i] };
                 list.Add(BitConverter.ToUInt16(value, 0));
@@ -616,13 +611,13 @@ namespace PLC.Communication.Modbus
 
         public static byte[] CRC16(byte[] data)
         {
-            int num = data.Length;
-            if (num > 0)
+            int count = data.Length;
+            if (count > 0)
             {
-                ushort num2 = 0xffff;
-                for (int i = 0; i < num; i++)
+                ushort crc = 0xffff;
+                for (int i = 0; i < count; i++)
                 {
-                    num2 = (ushort)(num2 ^ data[i]);
+                    crc = (ushort)(crc ^ data[i]);
                     for (int j = 0; j < 8; j++)
                     {
                         // Each data byte is XORed into the low end and then shifted right eight
@@ -630,18 +625,18 @@ namespace PLC.Communication.Modbus
                         // shifted out is 1. This is the Modbus RTU CRC-16, starting from 0xFFFF.
                         // Both CRC16 overloads must stay identical, because frame builders call
                         // either one.
-                        num2 = ((num2 & 1) == 0) ? ((ushort)(num2 >> 1)) : ((ushort)((num2 >> 1) ^ 0xa001));
+                        crc = ((crc & 1) == 0) ? (ushort)(crc >> 1) : (ushort)((crc >> 1) ^ 0xa001);
                     }
                 }
-                byte num4 = (byte)((num2 & 0xff00) >> 8);
-                byte num5 = (byte)(num2 & 0xff);
+                byte high = (byte)((crc & 0xff00) >> 8);
+                byte low = (byte)(crc & 0xff);
                 // On little-endian hosts the low byte comes first, which is the order the CRC goes
                 // out on the wire. For example, 0x1234 gives { 0x34, 0x12 }.
                 if (BitConverter.IsLittleEndian)
                 {
-                    return new byte[] { num5, num4 };
+                    return new byte[] { low, high };
                 }
-                return new byte[] { num4, num5 };
+                return new byte[] { high, low };
             }
             // Empty input skips the calculation entirely, so callers still always get exactly two
             // bytes to append.
@@ -653,24 +648,24 @@ namespace PLC.Communication.Modbus
             int count = data.Count;
             if (count > 0)
             {
-                ushort num2 = 0xffff;
+                ushort crc = 0xffff;
                 for (int i = 0; i < count; i++)
                 {
-                    num2 = (ushort)(num2 ^ data[i]);
+                    crc = (ushort)(crc ^ data[i]);
                     for (int j = 0; j < 8; j++)
                     {
-                        num2 = ((num2 & 1) == 0) ? ((ushort)(num2 >> 1)) : ((ushort)((num2 >> 1) ^ 0xa001));
+                        crc = ((crc & 1) == 0) ? (ushort)(crc >> 1) : (ushort)((crc >> 1) ^ 0xa001);
                     }
                 }
-                byte num4 = (byte)((num2 & 0xff00) >> 8);
-                byte num5 = (byte)(num2 & 0xff);
+                byte high = (byte)((crc & 0xff00) >> 8);
+                byte low = (byte)(crc & 0xff);
                 // Same byte ordering as the array overload. On little-endian hosts the low CRC
                 // byte is placed first.
                 if (BitConverter.IsLittleEndian)
                 {
-                    return new byte[] { num5, num4 };
+                    return new byte[] { low, high };
                 }
-                return new byte[] { num4, num5 };
+                return new byte[] { high, low };
             }
             return new byte[2];
         }
