@@ -93,8 +93,8 @@ namespace PLC.Communication.DisController
         {
             byte bSum = 0;
             // The length prefix is the command length as two uppercase hex digits. A command of
-            // 256 characters or more gives three digits, and PadLeft does not trim it.
-            string strLenHex = Command.Length.ToString("X2").PadLeft(2, '0');
+            // 256 characters or more gives three digits.
+            string strLenHex = Command.Length.ToString("X2");
             byte[] bCommand = Encoding.ASCII.GetBytes(strLenHex + Command);
             for (int i = 0; i < bCommand.Length; i++)
             {
@@ -106,8 +106,7 @@ namespace PLC.Communication.DisController
             }
             // The checksum covers the length prefix and the command only. STX and ETX are added
             // afterwards and are not summed.
-            string xOutMessage = (strLenHex + Command + bSum.ToString("X2").PadLeft(2, '0'));
-            return "\x02" + xOutMessage + "\x03";
+            return "\x02" + strLenHex + Command + bSum.ToString("X2") + "\x03";
         }
 
         /// <summary>
@@ -116,14 +115,13 @@ namespace PLC.Communication.DisController
         /// <returns>OK - True, NG - False</returns>
         bool ACKCheck()
         {
-            bool bResult = false;
             //ASCII 문자로 변환 결과가 "OK" 인지
             if (Ack_Byte.Length == 0)
-                return bResult;
+                return false;
             if (Ack_Byte[0] != 0x02)
-                return bResult;
+                return false;
             if (Ack_Byte[Ack_Byte.Length - 1] != 0x03)
-                return bResult;
+                return false;
             // The whole reply must be exactly STX "OK" ETX. Any extra byte read into Ack_Byte
             // fails the check.
             if (Encoding.ASCII.GetString(Ack_Byte) != "\x02OK\x03")
@@ -303,8 +301,6 @@ namespace PLC.Communication.DisController
             if (ch < 0 || ch > 399)
                 return false;
             if (SendCommand("CH" + ch.ToString().PadLeft(3, '0')))
-
-
             {
                 this.Write(new byte[] { 4 }, 0, 1);
                 return true;
@@ -390,7 +386,7 @@ namespace PLC.Communication.DisController
             // mode is never sent.
             if (Type == AutoAccType.Normal || Type == AutoAccType.Press)
             {
-                if (!(SetAutoAccMode(AutoAccType.Off)))
+                if (!SetAutoAccMode(AutoAccType.Off))
                     return false;
             }
             string strCommand = String.Format("AI{0}", (int)Type);
@@ -464,7 +460,7 @@ namespace PLC.Communication.DisController
                 return false;
             // Pressure is sent in tenths as four digits: 123.4 becomes "1234", and the range
             // 20–800 maps to 0200–8000. The cast truncates any finer fraction.
-            if (SendCommand(($"PH" + ch.ToString().PadLeft(3, '0') + ":" + ((int)(Press * 10)).ToString().PadLeft(4, '0'))))
+            if (SendCommand("PH" + ch.ToString().PadLeft(3, '0') + ":" + ((int)(Press * 10)).ToString().PadLeft(4, '0')))
             {
                 this.Write(new byte[] { 4 }, 0, 1);
                 return true;
@@ -626,7 +622,7 @@ namespace PLC.Communication.DisController
         public bool ReadRecipe()
         {
             // Only the OK acknowledgement is checked. No recipe data is read back here.
-            if (SendCommand(String.Format("GR")))
+            if (SendCommand("GR"))
             {
                 this.Write(new byte[] { 4 }, 0, 1);
                 return true;
