@@ -85,8 +85,7 @@ namespace PLC.Communication.Meter
                 // Divides pulses by PPR to get turns, then multiplies by Diameter. With 2148
                 // pulses, 2148 / 1024 × 20 is about 41.95.
                 double vM = (double)ToPls() / Master.PPR;
-                double vU = vM * Master.Diameter;
-                return vU;
+                return vM * Master.Diameter;
             }
 
             public int ToPls()
@@ -113,7 +112,7 @@ namespace PLC.Communication.Meter
             }
 
             EncoderTimer = new PLC_Timer("Encoder", 1);
-            EncoderTimer.Tick += new PLC_Timer.TickEventHandler(this.EncoderTimer_Tick);
+            EncoderTimer.Tick += this.EncoderTimer_Tick;
             EncoderTimer.Start();
         }
 
@@ -127,7 +126,7 @@ namespace PLC.Communication.Meter
                     // A jump of more than half a turn between polls is read as a wrap, not real
                     // motion. With PPR 1024 the limit is 512: going from 1020 to 3 is a jump of
                     // 1017, and since the new reading is smaller it counts as one more full turn.
-                    if ((int)Math.Abs(vValue - this.EncodeValue[i].Value) > PPR / 2)
+                    if (Math.Abs(vValue - this.EncodeValue[i].Value) > PPR / 2)
                     {
                         // A reading that jumps upward across the wrap means the shaft went
                         // backward past zero, so the turn count goes down.
@@ -151,7 +150,7 @@ namespace PLC.Communication.Meter
                 {
                     PortName = COM;
                     BaudRate = 9600;
-                    DataBits = (int)8;
+                    DataBits = 8;
                     StopBits = StopBits.One;
                     Parity = Parity.None;
                     ReadTimeout = 200;
@@ -215,7 +214,7 @@ namespace PLC.Communication.Meter
                 {
                     if (IsOpen && !Alarm)
                     {
-                        WriteSingleRegister((byte)(EncoderNo + 1), (ushort)8, (ushort)1);
+                        WriteSingleRegister((byte)(EncoderNo + 1), 8, 1);
                         // Waits before reading back so the device has time to apply the zero
                         // command.
                         System.Threading.Thread.Sleep(DefaultTimeout);
@@ -249,7 +248,7 @@ namespace PLC.Communication.Meter
                     if (IsOpen && !Alarm)
                     {
                         // Register 9 takes the numeric Dir value, where 0 is CW and 1 is CCW.
-                        WriteSingleRegister((byte)(EncoderNo + 1), (ushort)9, (ushort)Dir);
+                        WriteSingleRegister((byte)(EncoderNo + 1), 9, (ushort)Dir);
                         System.Threading.Thread.Sleep(DefaultTimeout);
                         return true;
                     }
