@@ -224,8 +224,7 @@ namespace SELRITOR.communication
                             // two seconds or more.
                             for (int j = 0; j < ReturnDelay; j++)
                             {
-                                Bit16_Base buffer;
-                                if (CRC_Return(cmd, Ack_Byte, out buffer))
+                                if (CRC_Return(cmd, Ack_Byte, out _))
                                 {
                                     Receive_Sucesss = true;
                                     break;

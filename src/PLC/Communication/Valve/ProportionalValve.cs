@@ -56,7 +56,7 @@ namespace PLC.Communication.Valve
         /// </summary>
         public ProportionalValve(string portName) : base(portName, 4800, Parity.None, 8, StopBits.One)
         {
-            NewLine = ((char)10).ToString();
+            NewLine = "\n";
             PortName = portName;
             BaudRate = 4800;
             Parity = Parity.None;
@@ -66,7 +66,7 @@ namespace PLC.Communication.Valve
         }
         public ProportionalValve(string portName, int baudRate) : base(portName, baudRate, Parity.None, 8, StopBits.One)
         {
-            NewLine = ((char)10).ToString();
+            NewLine = "\n";
             PortName = portName;
             BaudRate = baudRate;
             Parity = Parity.None;
@@ -76,7 +76,7 @@ namespace PLC.Communication.Valve
         }
         public ProportionalValve(string portName, int baudRate, Parity parity) : base(portName, baudRate, parity, 8, StopBits.One)
         {
-            NewLine = ((char)10).ToString();
+            NewLine = "\n";
             PortName = portName;
             BaudRate = baudRate;
             Parity = parity;
@@ -86,7 +86,7 @@ namespace PLC.Communication.Valve
         }
         public ProportionalValve(string portName, int baudRate, Parity parity, int dataBits) : base(portName, baudRate, parity, dataBits, StopBits.One)
         {
-            NewLine = ((char)10).ToString();
+            NewLine = "\n";
             PortName = portName;
             BaudRate = baudRate;
             Parity = parity;
@@ -96,7 +96,7 @@ namespace PLC.Communication.Valve
         }
         public ProportionalValve(string portName, int baudRate, Parity parity, int dataBits, StopBits stopBits) : base(portName, baudRate, parity, dataBits, stopBits)
         {
-            NewLine = ((char)10).ToString();
+            NewLine = "\n";
             PortName = portName;
             BaudRate = baudRate;
             Parity = parity;
@@ -140,7 +140,7 @@ namespace PLC.Communication.Valve
         public bool Reset()
         {
             // Frame is [length, function code]. The reply is expected to be 4 bytes.
-            byte[] Ack = new byte[2];
+            byte[] Ack_Send = new byte[2];
             bool b = false;
             // Simulation is static, so it switches every valve instance at once. It reports
             // success without touching the port and leaves Alarm unchanged.
@@ -154,9 +154,9 @@ namespace PLC.Communication.Valve
                     if (this.IsOpen)
                     {
                         //数据帧长度
-                        Ack[0] = (byte)2;
+                        Ack_Send[0] = 2;
                         //功能码
-                        Ack[1] = (byte)CommandCode.Reset;
+                        Ack_Send[1] = (byte)CommandCode.Reset;
 
                         for (int i = 0; i <= RepeatCount; i++)
                         {
@@ -168,13 +168,13 @@ namespace PLC.Communication.Valve
                             //环形通道ACK状态
                             Ack_Byte = new byte[4];
                             //将复位命令写入比例阀
-                            this.Write(Ack, 0, Ack.Length);
+                            this.Write(Ack_Send, 0, Ack_Send.Length);
                             //延迟保证ACK获取到
                             System.Threading.Thread.Sleep(3);
                             //等待环形通道有返回信息
                             for (int ReturnID = 0; ReturnID < ReturnDelay; ReturnID++)
                             {
-                                if (CRC_Return(Ack, Ack_Byte, out _))
+                                if (CRC_Return(Ack_Send, Ack_Byte, out _))
                                 {
                                     b = true;
                                     break;
@@ -227,7 +227,7 @@ namespace PLC.Communication.Valve
         {
             // Frame is [length 3, function code, parameter number]. The reply is expected to be 6
             // bytes.
-            byte[] Ack = new byte[3];
+            byte[] Ack_Send = new byte[3];
 
             bool b = false;
 
@@ -244,11 +244,11 @@ namespace PLC.Communication.Valve
                     if (this.IsOpen)
                     {
                         //数据帧长度
-                        Ack[0] = (byte)3;
+                        Ack_Send[0] = 3;
                         //功能码
-                        Ack[1] = (byte)CommandCode.ReadParameter;
+                        Ack_Send[1] = (byte)CommandCode.ReadParameter;
                         //设定参数号
-                        Ack[2] = Num;
+                        Ack_Send[2] = Num;
 
                         for (int i = 0; i <= RepeatCount; i++)
                         {
@@ -258,7 +258,7 @@ namespace PLC.Communication.Valve
                             //环形通道ACK状态
                             Ack_Byte = new byte[6];
                             //将命令写入比例阀
-                            this.Write(Ack, 0, Ack.Length);
+                            this.Write(Ack_Send, 0, Ack_Send.Length);
                             //延迟保证ACK获取到
                             System.Threading.Thread.Sleep(10);
                             //等待环形通道有返回信息
@@ -269,7 +269,7 @@ namespace PLC.Communication.Valve
                                 // Data is an out argument, so it is overwritten on every poll, not
                                 // only on success. After a false return its contents are not a
                                 // valid reading.
-                                if (CRC_Return(Ack, Ack_Byte, out Data))
+                                if (CRC_Return(Ack_Send, Ack_Byte, out Data))
                                 {
                                     b = true;
                                     break;
@@ -329,7 +329,7 @@ namespace PLC.Communication.Valve
                     if (this.IsOpen)
                     {
                         //数据帧长度
-                        Ack_Send[0] = (byte)2;
+                        Ack_Send[0] = 2;
                         //功能码
                         Ack_Send[1] = (byte)CommandCode.ReadSV;
 
@@ -407,7 +407,7 @@ namespace PLC.Communication.Valve
                     if (this.IsOpen)
                     {
                         //数据帧长度
-                        Ack_Send[0] = (byte)2;
+                        Ack_Send[0] = 2;
                         //功能码
                         Ack_Send[1] = (byte)CommandCode.ReadPV;
 
