@@ -1,6 +1,3 @@
-using System.IO.Ports;
-using System.Windows.Forms;
-
 namespace PLC.Communication.Meter
 {
     public class DtcMeter

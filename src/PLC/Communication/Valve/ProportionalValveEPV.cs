@@ -1,7 +1,5 @@
 using PLC.Communication.Modbus;
 using System;
-using System.IO.Ports;
-using System.Runtime.CompilerServices;
 using System.Threading;
 
 namespace PLC.Communication.Valve

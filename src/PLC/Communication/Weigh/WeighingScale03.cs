@@ -1,5 +1,4 @@
 using PLC.Communication.Modbus;
-using System.IO.Ports;
 
 namespace PLC.Communication.Weigh
 {

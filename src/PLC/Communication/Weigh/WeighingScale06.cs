@@ -1,6 +1,4 @@
 using PLC.Communication.Modbus;
-using System;
-using System.IO.Ports;
 
 namespace PLC.Communication.Weigh
 {
